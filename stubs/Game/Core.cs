@@ -79,7 +79,7 @@ public class Localization
     internal static void Clear() => m_instance = null;
 }
 
-public class Game : MonoBehaviour
+public partial class Game : MonoBehaviour
 {
     public static Game instance;
     public static bool isModded;

@@ -268,7 +268,4 @@ public partial class ZNetScene : MonoBehaviour
         ZNetView.s_initZDO = zdo;
         return UnityEngine.Object.Instantiate(prefab, zdo.GetPosition(), Quaternion.identity);
     }
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool IsAreaReady(Vector3 point) => true;
 }

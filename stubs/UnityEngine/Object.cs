@@ -30,7 +30,7 @@ public class Object
 
     public static implicit operator bool(Object o) => !IsNull(o);
 
-    public override bool Equals(object other) => other is Object o ? this == o : other is null && m_destroyed;
+    public override bool Equals(object other) => other is Object o ? ReferenceEquals(this, o) : other is null && m_destroyed;
 
     public override int GetHashCode() => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
 
