@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
-using BepInEx.Bootstrap;
+using System.Reflection;
+using System.Text;
 using FenneFen.Producers;
 using HarmonyLib;
 using UnityEngine;
@@ -54,5 +55,82 @@ public class StartTests
             FenneFenMod.plugininstance = plugin;
             FenneFenMod.CheckForFolders();
         }
+    }
+
+    [Fact]
+    public void StartLoadsTranslationsBundleAndEveryPatch()
+    {
+        Host.StartGame();
+
+        Assert.True(Directory.Exists(FenneFenMod.TranslationFilePath));
+        Assert.Equal("Compost Bin", Localization.instance.Localize("$piece_mm_prirario_compost_bin"));
+        Assert.NotNull(FenneFenMod.cwadditions);
+        Assert.True(Game.isModded);
+        var patches = typeof(GamePatches).GetNestedTypes(BindingFlags.NonPublic)
+            .Select(t => t.GetCustomAttribute<HarmonyPatch>()).Where(a => a != null).ToList();
+        Assert.Equal(29, patches.Count);
+        foreach (HarmonyPatch patch in patches)
+        {
+            MethodBase original = AccessTools.Method(patch.info.declaringType, patch.info.methodName);
+            Assert.Contains(FenneFenMod.PluginGUID, Harmony.GetPatchInfo(original).Owners);
+        }
+    }
+
+    [Fact]
+    public void PiecesRegisterWithTheirRecipesAndConversions()
+    {
+        Host.StartGame();
+
+        var pieces = ZNetScene.instance.GetPrefab("_HammerPieceTable").GetComponent<PieceTable>().m_pieces
+            .Select(p => p.GetComponent<Piece>()).Where(p => p.m_category == "FenneFen").ToList();
+        Assert.Equal(16, pieces.Count);
+        Piece bin = pieces.Single(p => p.name == "mm_prirario_compost_bin");
+        Assert.Equal(new[] { "4 RoundLog", "1 Wood" }, bin.m_resources.Select(r => r.m_amount + " " + r.m_resItem.name));
+        Assert.Equal("piece_workbench", bin.m_craftingStation.name);
+        Assert.Null(pieces.Single(p => p.name == "mm_prirario_cookingstation").m_craftingStation);
+        Assert.NotNull(ObjectDB.instance.GetItemPrefab("SerpentBait"));
+        Assert.Contains("mm_prirario_portal".GetStableHashCode(), Game.instance.PortalPrefabHash);
+
+        string Conversions(string prefab) => string.Join(",", ZNetScene.instance.GetPrefab(prefab).GetComponent<Smelter>().m_conversion
+            .Select(c => c.m_from?.name + ">" + c.m_to.name).OrderBy(c => c));
+        Assert.Equal(Conversions("smelter"), Conversions("mm_prirario_smelter_new"));
+        Assert.Equal(Conversions("charcoal_kiln"), Conversions("mm_prirario_kiln"));
+        Assert.Equal(Conversions("windmill"), Conversions("mm_prirario_windmill"));
+        Assert.Equal(Conversions("piece_FrostKiln"), Conversions("mm_prirario_frost_kiln"));
+        Assert.Equal("Ice", ZNetScene.instance.GetPrefab("mm_prirario_frost_kiln").GetComponent<Smelter>().m_fuelItem.name);
+
+        var fermenter = ZNetScene.instance.GetPrefab("mm_prirario_fermenter").GetComponent<Fermenter>();
+        var vanillaFermenter = ZNetScene.instance.GetPrefab("fermenter").GetComponent<Fermenter>();
+        Assert.Equal(vanillaFermenter.m_conversion.Select(c => c.m_to.name + "x" + c.m_producedItems),
+            fermenter.m_conversion.Select(c => c.m_to.name + "x" + c.m_producedItems));
+        var cooking = ZNetScene.instance.GetPrefab("mm_prirario_cookingstation").GetComponent<CookingStation>();
+        var vanillaCooking = ZNetScene.instance.GetPrefab("piece_cookingstation").GetComponent<CookingStation>();
+        float multiplier = MainConfig.cookingStationCookTimeMultiplier.Value;
+        Assert.Equal(vanillaCooking.m_conversion.Select(c => c.m_from.name + ":" + c.m_cookTime * multiplier),
+            cooking.m_conversion.Select(c => c.m_from.name + ":" + c.m_cookTime));
+    }
+
+    [Fact]
+    public void PieceWithMissingAssetLogsItsErrorAndTheOthersGoOn()
+    {
+        Host.StartGame();
+        AssetBundle original = FenneFenMod.cwadditions;
+        FenneFenMod.cwadditions = AssetBundle.LoadFromMemory(Encoding.UTF8.GetBytes(
+            "{\"prefabs\":[{\"name\":\"mm_prirario_stone_wall\",\"components\":[{\"type\":\"Piece\"},{\"type\":\"WearNTear\"}]}]}"));
+        int logged = Jotunn.Logger.Lines.Count;
+        try
+        {
+            AddPrefabs.LoadPieces();
+        }
+        finally
+        {
+            FenneFenMod.cwadditions = original;
+        }
+
+        var lines = Jotunn.Logger.Lines.Skip(logged).ToList();
+        Assert.Contains(lines, l => l.Contains("Exception caught while adding AddBeeHive"));
+        Assert.Equal(15, lines.Count(l => l.Contains("Exception caught while adding")));
+        // The last piece, whose asset is there, still reaches the piece manager.
+        Assert.Contains(lines, l => l.Contains("mm_prirario_stone_wall was already added"));
     }
 }
