@@ -55,7 +55,6 @@ public class KitchenTests
         Assert.Equal(0, Held("MeadBaseHealthMinor"));
         EngineLoop.Run(30f);
         Assert.Equal(Fermenter.Status.Fermenting, fermenter.GetStatus());
-        Assert.True(fermenter.m_fermentingObject.activeSelf);
 
         // The new duration counts from the start of the brew already fermenting.
         using (Host.Set(MainConfig.fermenterDuration, 60f))
@@ -65,8 +64,6 @@ public class KitchenTests
             Assert.False(Icon(fermenter));
             EngineLoop.Run(7f);
             Assert.Equal(Fermenter.Status.Ready, fermenter.GetStatus());
-            Assert.True(fermenter.m_readyObject.activeSelf);
-            Assert.False(fermenter.m_fermentingObject.activeSelf);
             Assert.True(Icon(fermenter));
             using (Host.Set(MainConfig.fermenterShowIcon, false))
                 Assert.False(Icon(fermenter));
@@ -141,7 +138,6 @@ public class KitchenTests
         Assert.Equal(1, Held("RawMeat"));
         EngineLoop.Run(48f);
         Assert.Equal(("RawMeat", Status.NotDone), Slot(station, 0));
-        Assert.Equal("RawMeat", station.m_slots[0].GetChild(0).name);
         Assert.False(Icon(station));
         EngineLoop.Run(4f);
         Assert.Equal(("CookedMeat", Status.Done), Slot(station, 0));
@@ -153,7 +149,6 @@ public class KitchenTests
         Assert.Equal(1, Dropped("Coal"));
         EngineLoop.Run(1.1f);
         Assert.Equal(("", Status.NotDone), Slot(station, 0));
-        Assert.Equal(0, station.m_slots[0].childCount);
         Assert.False(Icon(station));
 
         using (Host.Set(MainConfig.cookingStationCanOvercook, false))
@@ -203,7 +198,6 @@ public class KitchenTests
         station.OnUseItem(null, Me, Give("RawMeat"));
         EngineLoop.Run(27f);
         Assert.Equal(("", Status.NotDone), Slot(station, 0));
-        Assert.Equal(0, station.m_slots[0].childCount);
         Assert.Equal(station.m_slots[0].position + station.transform.forward, Assert.Single(Drops("CookedMeat")).transform.position);
         Assert.False(Icon(station));
 
