@@ -12,9 +12,9 @@ public class ProducerTests
 
     private static Kind Of(string kind) => kind switch
     {
-        "bin" => new(CompostBin.PrefabName, MainConfig.compostSecPerCycle, MainConfig.compostMaxBait, "RawMeat", "$item_fishingbait", 10, "Producing bait"),
-        "hive" => new(BeeHive.PrefabName, MainConfig.beehiveSecPerBatch, MainConfig.beehiveMaxHoney, "Dandelion", "$item_honey", 1, "Producing honey"),
-        _ => new(BirdHouse.PrefabName, MainConfig.birdhouseSecPerBatch, MainConfig.birdhouseMaxFeathers, "TurnipSeeds", "$item_feathers", 5, "Producing feathers"),
+        "bin" => new(CompostBin.PrefabName, MainConfig.compostSecPerCycle, MainConfig.compostMaxBait, "RawMeat", "FishingBait", 10, "Producing bait"),
+        "hive" => new(BeeHive.PrefabName, MainConfig.beehiveSecPerBatch, MainConfig.beehiveMaxHoney, "Dandelion", "Honey", 1, "Producing honey"),
+        _ => new(BirdHouse.PrefabName, MainConfig.birdhouseSecPerBatch, MainConfig.birdhouseMaxFeathers, "TurnipSeeds", "Feathers", 5, "Producing feathers"),
     };
 
     private static Inventory Inv(GameObject go) => go.GetComponent<Container>().GetInventory();
@@ -26,9 +26,12 @@ public class ProducerTests
     /// <summary>Runs frames until the product count changes (at most a few seconds).</summary>
     private static void UntilMade(Inventory inv, string product)
     {
-        int before = inv.CountItems(product);
-        for (int i = 0; i < 50 && inv.CountItems(product) == before; i++) EngineLoop.Frame(0.1f);
+        int before = Count(inv, product);
+        for (int i = 0; i < 50 && Count(inv, product) == before; i++) EngineLoop.Frame(0.1f);
     }
+
+    private static int Count(Inventory inv, string prefab) =>
+        inv.GetAllItems().Where(i => i.m_dropPrefab.name == prefab).Sum(i => i.m_stack);
 
     private static void Away(double seconds) => ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + seconds);
 
@@ -110,5 +113,195 @@ public class ProducerTests
         Assert.Equal(1, inv.NrOfItems());
         Assert.Equal("<color=red>No consumable item</color>", Status(house));
         Assert.Empty(EngineLoop.Exceptions);
+    }
+
+    [Theory]
+    [InlineData("bin")]
+    [InlineData("hive")]
+    [InlineData("bird")]
+    public void TimeAwayCatchesUpButNeverBeyondConsumablesOrRoom(string kind)
+    {
+        Host.StartGame();
+        Kind k = Of(kind);
+        using var sec = Host.Set(k.Sec, 10f);
+        using var max = Host.Set(k.Max, 4 * k.PerCycle);
+        GameObject go = Host.Place(k.Prefab, Vector3.zero);
+        Inventory inv = Inv(go);
+        inv.AddItem(k.Food, 3, 1);
+
+        // 25.5 s away: two cycles on the next tick, the part cycle carried into the next one.
+        Away(25.5);
+        UntilMade(inv, k.Product);
+        Assert.Equal(2 * k.PerCycle, Count(inv, k.Product));
+        Assert.Equal(1, Count(inv, k.Food));
+        Assert.Equal($"<color=orange>{k.Working} (00:03)</color>", Status(go));
+
+        // Ten cycles away with one consumable left: one cycle.
+        Away(100);
+        UntilMade(inv, k.Product);
+        Assert.Equal(3 * k.PerCycle, Count(inv, k.Product));
+        Assert.Equal(0, Count(inv, k.Food));
+        Assert.Equal("<color=red>No consumable item</color>", Status(go));
+
+        // Ten cycles away with room for one more cycle: one cycle, the rest of the food kept.
+        inv.AddItem(k.Food, 5, 1);
+        EngineLoop.Run(1.5f);
+        Away(100);
+        UntilMade(inv, k.Product);
+        Assert.Equal(4 * k.PerCycle, Count(inv, k.Product));
+        Assert.Equal(4, Count(inv, k.Food));
+        Assert.Equal("<color=red>Inventory full</color>", Status(go));
+        Assert.Empty(EngineLoop.Exceptions);
+    }
+
+    [Theory]
+    [InlineData("bin")]
+    [InlineData("hive")]
+    [InlineData("bird")]
+    public void ClockIdlesWhileEmptyOrFull(string kind)
+    {
+        Host.StartGame();
+        Kind k = Of(kind);
+        using var sec = Host.Set(k.Sec, 10f);
+        using var max = Host.Set(k.Max, k.PerCycle);
+        GameObject go = Host.Place(k.Prefab, Vector3.zero);
+        Inventory inv = Inv(go);
+
+        // Empty for a long time: filling it then still takes a whole cycle.
+        EngineLoop.Run(3f);
+        Away(100);
+        inv.AddItem(k.Food, 3, 1);
+        EngineLoop.Run(8f);
+        Assert.Equal(0, Count(inv, k.Product));
+        EngineLoop.Run(4f);
+        Assert.Equal(k.PerCycle, Count(inv, k.Product));
+
+        // Full for a long time: emptying it then still takes a whole cycle.
+        EngineLoop.Run(3f);
+        Assert.Equal("<color=red>Inventory full</color>", Status(go));
+        Away(100);
+        inv.RemoveItem(inv.GetAllItems().First(i => i.m_dropPrefab.name == k.Product), k.PerCycle);
+        EngineLoop.Run(8f);
+        Assert.Equal(0, Count(inv, k.Product));
+        EngineLoop.Run(4f);
+        Assert.Equal(k.PerCycle, Count(inv, k.Product));
+        Assert.Equal(1, Count(inv, k.Food));
+    }
+
+    [Theory]
+    [InlineData("bin")]
+    [InlineData("hive")]
+    [InlineData("bird")]
+    public void NoFreeSlotReadsFullAndMakesNothing(string kind)
+    {
+        Host.StartGame();
+        Kind k = Of(kind);
+        using var sec = Host.Set(k.Sec, 10f);
+        GameObject go = Host.Place(k.Prefab, Vector3.zero);
+        Inventory inv = Inv(go);
+        inv.AddItem(k.Food, 1, 1);
+        inv.AddItem("Stone", 50 * (inv.GetWidth() * inv.GetHeight() - 1), 1);
+        Assert.False(inv.HaveEmptySlot());
+
+        EngineLoop.Run(15f);
+        Assert.Equal(0, Count(inv, k.Product));
+        Assert.Equal(1, Count(inv, k.Food));
+        Assert.Equal("<color=red>Inventory full</color>", Status(go));
+    }
+
+    [Theory]
+    [InlineData("bin")]
+    [InlineData("hive")]
+    [InlineData("bird")]
+    public void WardWithoutPermissionHidesTheContents(string kind)
+    {
+        Host.StartGame();
+        Kind k = Of(kind);
+        GameObject go = Host.Place(k.Prefab, Vector3.zero);
+        string[] lines = Hover(go).Split('\n');
+        GameObject ward = Object.Instantiate(ZNetScene.instance.GetPrefab("guard_stone"), new Vector3(3f, 0f, 0f), Quaternion.identity);
+        EngineLoop.Frame();
+
+        string name = lines[0].Substring(0, lines[0].IndexOf(" - ("));
+        Assert.Equal(name + "\n" + string.Join("\n", lines[1..^2]) + "\nYou don't have access", Hover(go));
+        ward.GetComponent<PrivateArea>().m_permitted.Add(Player.m_localPlayer.GetPlayerID());
+        Assert.Equal(string.Join("\n", lines), Hover(go));
+    }
+
+    [Theory]
+    [InlineData("hive", "enabled_hive")]
+    [InlineData("bird", "enabled_birdbox")]
+    public void SoundAndIconFollowTheContentsAndSettings(string kind, string enabledChild)
+    {
+        Host.StartGame();
+        Kind k = Of(kind);
+        bool hive = kind == "hive";
+        ConfigEntry<bool> sound = hive ? MainConfig.beehiveSoundEnabled : MainConfig.birdhouseSoundEnabled;
+        ConfigEntry<float> volume = hive ? MainConfig.beehiveSoundVolume : MainConfig.birdhouseSoundVolume;
+        ConfigEntry<bool> icon = hive ? MainConfig.beehiveShowIcon : MainConfig.birdhouseShowIcon;
+        using var sec = Host.Set(k.Sec, 10f);
+        GameObject go = Host.Place(k.Prefab, Vector3.zero);
+        Inventory inv = Inv(go);
+        AudioSource audio = go.GetComponentsInChildren<AudioSource>(true).Single();
+        Assert.False(Shown(go, enabledChild));
+
+        inv.AddItem("Wood", 1, 1);
+        EngineLoop.Frame();
+        Assert.True(Shown(go, enabledChild));
+        Assert.True(Shown(go, "SFX"));
+        Assert.Equal(1f, audio.volume);
+        using (Host.Set(volume, 0.25f))
+            Assert.Equal(0.25f, audio.volume);
+        Assert.Equal(1f, audio.volume);
+        using (Host.Set(sound, false))
+            Assert.False(Shown(go, "SFX"));
+        Assert.True(Shown(go, "SFX"));
+
+        Assert.False(Shown(go, "item_crafted"));
+        inv.AddItem(k.Food, 1, 1);
+        EngineLoop.Run(12f);
+        Assert.Equal(k.PerCycle, Count(inv, k.Product));
+        Assert.True(Shown(go, "item_crafted"));
+        using (Host.Set(icon, false))
+            Assert.False(Shown(go, "item_crafted"));
+        Assert.True(Shown(go, "item_crafted"));
+
+        foreach (var item in inv.GetAllItems().ToArray()) inv.RemoveItem(item, item.m_stack);
+        EngineLoop.Frame();
+        Assert.False(Shown(go, enabledChild));
+        Assert.False(Shown(go, "item_crafted"));
+        Assert.Empty(EngineLoop.Exceptions);
+    }
+
+    [Fact]
+    public void SerpentBaitFollowsItsToggleAndEachBaitNeedsItsOwnRoom()
+    {
+        Host.StartGame();
+        using var sec = Host.Set(MainConfig.compostSecPerCycle, 10f);
+        using var max = Host.Set(MainConfig.compostMaxBait, 11);
+        GameObject bin = Host.Place(CompostBin.PrefabName, Vector3.zero);
+        Inventory inv = Inv(bin);
+        inv.AddItem("RottenMeat", 2, 1);
+        using (Host.Set(MainConfig.serpentBaitEnabled, false))
+        {
+            EngineLoop.Run(15f);
+            Assert.Equal(2, Count(inv, "RottenMeat"));
+            Assert.Equal("<color=red>No consumable item</color>", Status(bin));
+            Assert.DoesNotContain("Serpent Bait", Hover(bin));
+
+            // Ten fishing baits would pass Max Bait: full, the meat stays.
+            inv.AddItem("FishingBait", 10, 1);
+            inv.AddItem("RawMeat", 1, 1);
+            EngineLoop.Run(15f);
+            Assert.Equal(1, Count(inv, "RawMeat"));
+            Assert.Equal("<color=red>Inventory full</color>", Status(bin));
+        }
+
+        // One serpent bait still fits.
+        EngineLoop.Run(12f);
+        Assert.Equal(1, Count(inv, "SerpentBait"));
+        Assert.Equal(1, Count(inv, "RottenMeat"));
+        Assert.Equal(1, Count(inv, "RawMeat"));
+        Assert.Equal("<color=red>Inventory full</color>", Status(bin));
     }
 }
