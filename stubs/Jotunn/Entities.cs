@@ -83,11 +83,4 @@ public class CustomLocalization
     public IReadOnlyDictionary<string, string> GetTranslations(string language) =>
         language != null && m_languages.TryGetValue(language, out Dictionary<string, string> table)
             ? new Dictionary<string, string>(table) : new Dictionary<string, string>();
-
-    public bool TryTranslate(string language, string key, out string text)
-    {
-        text = null;
-        return language != null && key != null && m_languages.TryGetValue(language, out Dictionary<string, string> table)
-               && table.TryGetValue(key.TrimStart('$'), out text);
-    }
 }

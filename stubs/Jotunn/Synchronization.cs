@@ -8,17 +8,10 @@ using Jotunn.Managers;
 
 namespace Jotunn.Managers
 {
-    /// <summary>Arguments of SynchronizationManager.OnConfigurationSynchronized.</summary>
+    /// <summary>Arguments of SynchronizationManager.OnConfigurationSynchronized: the settings file that took the server's values.</summary>
     public class ConfigurationSynchronizationEventArgs : EventArgs
     {
-        public ConfigurationSynchronizationEventArgs(bool initialSynchronization, ConfigFile configFile)
-        {
-            InitialSynchronization = initialSynchronization;
-            ConfigFile = configFile;
-        }
-
-        /// <summary>True for the first server values received for this settings file.</summary>
-        public bool InitialSynchronization { get; }
+        public ConfigurationSynchronizationEventArgs(ConfigFile configFile) => ConfigFile = configFile;
 
         public ConfigFile ConfigFile { get; }
     }
@@ -30,7 +23,6 @@ namespace Jotunn.Managers
     public class SynchronizationManager
     {
         private readonly List<ConfigEntryBase> m_syncedEntries = new();
-        private readonly HashSet<ConfigFile> m_synchronizedFiles = new();
 
         public static SynchronizationManager Instance { get; } = new();
 
@@ -46,16 +38,11 @@ namespace Jotunn.Managers
             if (synced) m_syncedEntries.Add(entry);
         }
 
-        /// <summary>True if the entry was bound with synced: true.</summary>
-        public bool IsSynced(ConfigEntryBase entry) => entry != null && m_syncedEntries.Contains(entry);
-
         /// <summary>
         /// Sets every synced entry of <paramref name="config"/> that the server sent to the server's
         /// serialized value (local entries are left alone), then raises OnConfigurationSynchronized.
-        /// <paramref name="initialSynchronization"/> defaults to "first time for this file".
         /// </summary>
-        public void ApplyServerConfiguration(ConfigFile config, IDictionary<(string section, string key), string> serverValues,
-            bool? initialSynchronization = null)
+        public void ApplyServerConfiguration(ConfigFile config, IDictionary<(string section, string key), string> serverValues)
         {
             if (config == null) throw new ArgumentNullException(nameof(config));
             if (serverValues == null) throw new ArgumentNullException(nameof(serverValues));
@@ -63,8 +50,7 @@ namespace Jotunn.Managers
                 if (entry.ConfigFile == config
                     && serverValues.TryGetValue((entry.Definition.Section, entry.Definition.Key), out string value))
                     entry.SetSerializedValue(value);
-            bool first = m_synchronizedFiles.Add(config);
-            var args = new ConfigurationSynchronizationEventArgs(initialSynchronization ?? first, config);
+            var args = new ConfigurationSynchronizationEventArgs(config);
             EventHandler<ConfigurationSynchronizationEventArgs> handlers = OnConfigurationSynchronized;
             if (handlers == null) return;
             foreach (EventHandler<ConfigurationSynchronizationEventArgs> handler in handlers.GetInvocationList())

@@ -55,14 +55,3 @@ public class ConfigDescription
     public AcceptableValueBase AcceptableValues { get; }
     public object[] Tags { get; }
 }
-
-/// <summary>Arguments of ConfigFile.SettingChanged: the entry whose value changed.</summary>
-public sealed class SettingChangedEventArgs : EventArgs
-{
-    public SettingChangedEventArgs(ConfigEntryBase changedSetting)
-    {
-        ChangedSetting = changedSetting;
-    }
-
-    public ConfigEntryBase ChangedSetting { get; }
-}

@@ -78,7 +78,7 @@ public sealed class ConfigEntry<T> : ConfigEntryBase
 
     /// <summary>
     /// The setting's value. A value outside the acceptable values is clamped. Setting a different value
-    /// raises SettingChanged, then ConfigFile.SettingChanged, then saves if ConfigFile.SaveOnConfigSet.
+    /// raises SettingChanged, then saves if ConfigFile.SaveOnConfigSet.
     /// </summary>
     public T Value
     {
@@ -89,7 +89,7 @@ public sealed class ConfigEntry<T> : ConfigEntryBase
             if (EqualityComparer<T>.Default.Equals(_value, clamped)) { return; }
             _value = clamped;
             SettingChanged?.Invoke(this, EventArgs.Empty);
-            ConfigFile.OnSettingChanged(this);
+            ConfigFile.OnSettingChanged();
         }
     }
 

@@ -46,12 +46,6 @@ public class ConfigFile
     /// <summary>The bound settings, in bind order.</summary>
     public IEnumerable<ConfigDefinition> Keys => _bindOrder.Select(e => e.Definition).ToArray();
 
-    /// <summary>Raised after any bound entry's value changed.</summary>
-    public event EventHandler<SettingChangedEventArgs> SettingChanged;
-
-    /// <summary>Raised at the end of Reload.</summary>
-    public event EventHandler ConfigReloaded;
-
     /// <summary>
     /// Binds a setting and returns its entry; binding it again returns the same entry. The value comes
     /// from the file when there (an unreadable value leaves the default), else the default.
@@ -88,13 +82,6 @@ public class ConfigFile
 
         if (SaveOnConfigSet) { Save(); }
         return entry;
-    }
-
-    /// <summary>Finds a bound setting with value type T.</summary>
-    public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry)
-    {
-        entry = _entries.TryGetValue(new ConfigDefinition(section, key), out ConfigEntryBase found) ? found as ConfigEntry<T> : null;
-        return entry != null;
     }
 
     /// <summary>Writes every setting, bound and unbound, to the file.</summary>
@@ -139,7 +126,7 @@ public class ConfigFile
 
     /// <summary>
     /// Reads the file again. Bound settings whose value there differs take it (raising their
-    /// SettingChanged events, without saving); then ConfigReloaded is raised.
+    /// SettingChanged events, without saving).
     /// </summary>
     public void Reload()
     {
@@ -166,12 +153,10 @@ public class ConfigFile
         {
             _reloading = false;
         }
-        ConfigReloaded?.Invoke(this, EventArgs.Empty);
     }
 
-    internal void OnSettingChanged(ConfigEntryBase entry)
+    internal void OnSettingChanged()
     {
-        SettingChanged?.Invoke(this, new SettingChangedEventArgs(entry));
         if (SaveOnConfigSet && !_reloading) { Save(); }
     }
 
