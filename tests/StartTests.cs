@@ -35,7 +35,10 @@ public class StartTests
         FenneFenMod plugin = Host.Plugin;
         string original = File.ReadAllText(Host.ConfigPath);
         int patched = Harmony.GetAllPatchedMethods().Count(m => Harmony.GetPatchInfo(m).Owners.Contains(FenneFenMod.PluginGUID));
-        Directory.Delete(FenneFenMod._basePath, true);
+        // Moved aside and back, not deleted, so the running plug-in's folder watcher keeps its folder.
+        string aside = FenneFenMod._basePath + "-aside";
+        bool existed = Directory.Exists(FenneFenMod._basePath);
+        if (existed) Directory.Move(FenneFenMod._basePath, aside);
         File.WriteAllText(Host.ConfigPath, original.Replace("Enable Plugin = true", "Enable Plugin = false"));
         try
         {
@@ -53,7 +56,7 @@ public class StartTests
             MainConfig.InitConfigs(plugin.Config);
             FenneFenMod.ConfigFile = plugin.Config;
             FenneFenMod.plugininstance = plugin;
-            FenneFenMod.CheckForFolders();
+            if (existed) Directory.Move(aside, FenneFenMod._basePath);
         }
     }
 
