@@ -175,12 +175,14 @@ public partial class ZNetView : MonoBehaviour
     public const long Everybody = 0L;
     public bool m_persistent = true;
     internal static ZDO s_initZDO;
+    /// <summary>While set, new views make no ZDO (a placement ghost).</summary>
+    public static bool m_forceDisableInit;
     private ZDO m_zdo;
     private readonly Dictionary<string, Delegate> m_functions = new();
 
     private void Awake()
     {
-        if (ZDOMan.instance == null) return;
+        if (ZDOMan.instance == null || m_forceDisableInit) return;
         m_zdo = s_initZDO ?? ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject).GetStableHashCode());
         s_initZDO = null;
         ZNetScene.instance?.AddInstance(m_zdo, this);

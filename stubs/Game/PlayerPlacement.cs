@@ -10,6 +10,17 @@ public partial class Player
     public GameObject m_placementGhost;
     public PlacementStatus m_placementStatus = PlacementStatus.Invalid;
 
+    /// <summary>Selects a piece to build: its ghost is a copy with no network object whose behaviours do not run.</summary>
+    public void SetSelectedPiece(Piece piece)
+    {
+        if (m_placementGhost != null) Object.Destroy(m_placementGhost);
+        ZNetView.m_forceDisableInit = true;
+        try { m_placementGhost = Object.Instantiate(piece.gameObject, transform.position, Quaternion.identity); }
+        finally { ZNetView.m_forceDisableInit = false; }
+        m_placementGhost.name = piece.gameObject.name;
+        foreach (MonoBehaviour behaviour in m_placementGhost.GetComponentsInChildren<MonoBehaviour>(true)) behaviour.enabled = false;
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdatePlacementGhost(bool flashGuardStone)
     {
