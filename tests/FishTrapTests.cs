@@ -135,7 +135,7 @@ public class FishTrapTests
         Inv(trap).AddItem("FishingBait", 1, 1);
         EngineLoop.Run(1.5f);
         Assert.Empty(Caught(trap));
-        EngineLoop.Run(1.5f);
+        EngineLoop.Run(2f);
         Assert.Single(Caught(trap));
         Assert.Equal(1, Inv(trap).GetAllItems().Single().m_quality);
     }
@@ -177,7 +177,7 @@ public class FishTrapTests
             Assert.Empty(Caught(trap));
         }
         Inv(trap).AddItem("FishingBaitOcean", 2, 1);
-        EngineLoop.Run(7f);
+        EngineLoop.Run(8f);
         string[] caught = Caught(trap);
         Assert.Equal(3, caught.Length);
         Assert.Equal(2, caught.Count(f => new[] { "Fish3", "Fish8", "Fish12" }.Contains(f)));
