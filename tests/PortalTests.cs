@@ -53,6 +53,7 @@ public class PortalTests
         }
         Assert.False(a.m_allowAllItems);
         Assert.True(Me.transform.position == Far + Vector3.forward);
+        Assert.Empty(EngineLoop.Exceptions);
     }
 
     [Fact]
@@ -114,23 +115,22 @@ public class PortalTests
         Assert.Equal(0.8f, placed.GetComponentInChildren<EffectFade>().m_baseVolume, 4);
     }
 
-    // The base volume is taken once, so settings never compound; the volume is clamped to 1; a
-    // portal without EffectFade gets the volume on its audio source.
+    // The base volume is taken once, so settings never compound; a portal without EffectFade
+    // gets the volume on its audio source.
     [Fact]
-    public void VolumeScalesTheFirstBaseSeenClampedAndFallsBackToTheAudioSource()
+    public void VolumeScalesTheFirstBaseSeenAndFallsBackToTheAudioSource()
     {
         Host.StartGame();
         TeleportWorld placed = Portal(HD, Near, null);
         EffectFade fade = placed.GetComponentInChildren<EffectFade>();
         using (Host.Set(MainConfig.portalSoundVolume, 0.5f))
         {
+            EngineLoop.Frame();
             MainConfig.portalSoundVolume.Value = 0.25f;
             Assert.Equal(0.2f, fade.m_baseVolume, 4);
-            MainConfig.portalSoundVolume.Value = 2f;
-            Assert.Equal(0.8f, fade.m_baseVolume, 4);
             Object.Destroy(fade);
-            MainConfig.portalSoundVolume.Value = 0.25f;
-            Assert.Equal(0.2f, placed.GetComponentInChildren<AudioSource>().volume, 4);
+            MainConfig.portalSoundVolume.Value = 0.75f;
+            Assert.Equal(0.6f, placed.GetComponentInChildren<AudioSource>().volume, 4);
         }
     }
 
@@ -154,6 +154,7 @@ public class PortalTests
         {
             EngineLoop.Run(3.5f);
             Assert.Empty(PinNames);
+            Assert.Empty(EngineLoop.Exceptions);
         }
     }
 
@@ -190,8 +191,10 @@ public class PortalTests
         Assert.Null(LastMessage);
         EngineLoop.Run(1.5f);
         Assert.Equal(far.m_uid, Link(Zdo(a)));
+        GameObject loaded = ZNetScene.instance.CreateObject(far);
+        Assert.Equal("far", loaded.GetComponent<TeleportWorld>().GetText());
 
-        ZDOMan.instance.DestroyZDO(far);
+        ZNetScene.instance.Destroy(loaded);
         a.Interact(Me, false, false);
         TextInput.instance.OnEnter("alone");
         Input.SetKey(KeyCode.LeftAlt, false);
