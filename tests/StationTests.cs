@@ -171,27 +171,26 @@ public class StationTests
     public void SmelterLoadsOneCoalAndOneOreLyingNearItsInputsEachUpdate()
     {
         Host.StartGame();
-        Smelter smelter = Place(HdSmelter, At);
-        ItemDrop coal = Drop("Coal", 3, At + new Vector3(1f, 1f, 3f));   // 2 m from the coal input
-        Drop("CopperOre", 1, At + new Vector3(-1f, 1f, 3f));              // 2 m from the ore input
-        ItemDrop far = Drop("TinOre", 2, At + new Vector3(-1f, 1f, 7f));  // 6 m away
+        Smelter smelter = Place(HdSmelter, At); // ore input at (-1, 1, 1), coal input at (1, 1, 1)
+        Drop("Coal", 2, At + new Vector3(4f, 1f, 1f));       // 3 m from the coal input, 5 m from the ore input
+        Drop("Coal", 1, At + new Vector3(4f, 1f, 2f));
+        Drop("CopperOre", 1, At + new Vector3(-4f, 1f, 1f)); // 3 m from the ore input
+        Drop("CopperOre", 1, At + new Vector3(-4f, 1f, 2f));
+        ItemDrop far = Drop("TinOre", 2, At + new Vector3(-7f, 1f, 1f)); // 6 m away
 
         EngineLoop.Run(1.05f);
-        Assert.Equal(2, coal.m_itemData.m_stack);
-        Assert.Equal(1f, smelter.GetFuel());
-        Assert.Equal(1, smelter.GetQueueSize());
-        Assert.Equal(0, OnGround("CopperOre"));
+        Assert.Equal((1f, 1), (smelter.GetFuel(), smelter.GetQueueSize()));
+        Assert.Equal((2, 1), (OnGround("Coal"), OnGround("CopperOre")));
 
         EngineLoop.Run(2f);
-        Assert.Equal(3f, smelter.GetFuel());
-        Assert.Equal(0, OnGround("Coal"));
-        Assert.Equal(1, smelter.GetQueueSize());
+        Assert.Equal((3f, 2), (smelter.GetFuel(), smelter.GetQueueSize()));
+        Assert.Equal((0, 0), (OnGround("Coal"), OnGround("CopperOre")));
         Assert.Equal(2, far.m_itemData.m_stack);
 
         using (Host.Set(MainConfig.smelterPullRadius, 7f))
         {
             EngineLoop.Run(1f);
-            Assert.Equal(2, smelter.GetQueueSize());
+            Assert.Equal(3, smelter.GetQueueSize());
             Assert.Equal(1, far.m_itemData.m_stack);
         }
     }
