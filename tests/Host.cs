@@ -33,12 +33,16 @@ internal static class Host
         GameWorld.Start();
     }
 
-    /// <summary>Sets a setting for the rest of a test; disposing puts the old value back.</summary>
+    /// <summary>
+    /// Sets a setting for the rest of a test; disposing puts the old value back. The file is saved
+    /// each time, so the settings file watcher never reads an older value back over it.
+    /// </summary>
     public static IDisposable Set<T>(ConfigEntry<T> entry, T value)
     {
         T old = entry.Value;
         entry.Value = value;
-        return new Restore(() => entry.Value = old);
+        entry.ConfigFile.Save();
+        return new Restore(() => { entry.Value = old; entry.ConfigFile.Save(); });
     }
 
     /// <summary>Places a registered piece in the world, as the build does, and lets it start.</summary>

@@ -147,20 +147,21 @@ public class SettingsTests
     {
         Host.StartGame();
         string original = File.ReadAllText(Host.ConfigPath);
+        int old = MainConfig.smelterMaxOre.Value;
         try
         {
-            using (Host.Set(MainConfig.smelterMaxOre, 15))
-            {
-                Assert.Equal(15, SmelterMaxOre);
-                Assert.Equal(original, File.ReadAllText(Host.ConfigPath));
+            // The window sets the entry's value, as a player's edit in it does.
+            MainConfig.smelterMaxOre.Value = 15;
+            Assert.Equal(15, SmelterMaxOre);
+            Assert.Equal(original, File.ReadAllText(Host.ConfigPath));
 
-                SynchronizationManager.Instance.ConfigurationWindowClosed();
+            SynchronizationManager.Instance.ConfigurationWindowClosed();
 
-                Assert.Equal("15", ValueIn(File.ReadAllText(Host.ConfigPath), "HD Smelter", "Max Ore"));
-            }
+            Assert.Equal("15", ValueIn(File.ReadAllText(Host.ConfigPath), "HD Smelter", "Max Ore"));
         }
         finally
         {
+            MainConfig.smelterMaxOre.Value = old;
             File.WriteAllText(Host.ConfigPath, original);
         }
     }
