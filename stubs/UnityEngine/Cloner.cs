@@ -61,7 +61,7 @@ internal static class Cloner
     internal static IEnumerable<FieldInfo> SerializedFields(Type type)
     {
         foreach (FieldInfo f in type.GetFields(BindingFlags.Instance | BindingFlags.Public))
-            if (!f.IsInitOnly && !f.IsNotSerialized) yield return f;
+            if (!f.IsInitOnly && !f.IsDefined(typeof(NonSerializedAttribute))) yield return f;
     }
 
     private static void CopyFields(object src, object dst, Dictionary<object, object> map)
