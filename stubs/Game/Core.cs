@@ -66,7 +66,9 @@ public class Localization
     private static Dictionary<string, Dictionary<string, string>> LoadGameWords()
     {
         using Stream stream = typeof(Localization).Assembly.GetManifestResourceStream("GameData.localization.json");
-        return JsonSerializer.Deserialize<Dictionary<string, Dictionary<string, string>>>(stream);
+        using JsonDocument doc = JsonDocument.Parse(stream);
+        return doc.RootElement.EnumerateObject().Where(p => p.Value.ValueKind == JsonValueKind.Object)
+            .ToDictionary(p => p.Name, p => p.Value.Deserialize<Dictionary<string, string>>());
     }
 
     public string GetSelectedLanguage() => m_language;
