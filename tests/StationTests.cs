@@ -204,7 +204,7 @@ public class StationTests
         using var ore = Host.Set(MainConfig.smelterMaxOre, 1);
         using var fuel = Host.Set(MainConfig.smelterMaxFuel, 1);
         Smelter smelter = Place(HdSmelter, At);
-        smelter.m_nview.InvokeRPC("RPC_AddOre", "CopperOre");
+        smelter.m_nview.InvokeRPC("RPC_AddOre", "CopperOre", false);
         smelter.m_nview.InvokeRPC("RPC_AddFuel");
         Drop("Coal", 5, At + new Vector3(1f, 1f, 2f));
         Drop("CopperOre", 5, At + new Vector3(-1f, 1f, 2f));

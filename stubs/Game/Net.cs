@@ -208,13 +208,11 @@ public partial class ZNetView : MonoBehaviour
 
     public void InvokeRPC(string method, params object[] parameters) => InvokeRPC(Everybody, method, parameters);
 
-    /// <summary>Routes the call by name to the handler registered on this object; this peer is everybody.
-    /// The handler reads the parameters it takes; any sent beyond them are left unread.</summary>
+    /// <summary>Routes the call by name to the handler registered on this object; this peer is everybody.</summary>
     public void InvokeRPC(long targetID, string method, params object[] parameters)
     {
         if (!m_functions.TryGetValue(method, out Delegate f)) return;
-        int taken = f.Method.GetParameters().Length - 1;
-        f.DynamicInvoke(new object[] { ZDOMan.GetSessionID() }.Concat(parameters.Take(taken)).ToArray());
+        f.DynamicInvoke(new object[] { ZDOMan.GetSessionID() }.Concat(parameters).ToArray());
     }
 }
 

@@ -37,7 +37,7 @@ public partial class Smelter : MonoBehaviour
     private void Awake()
     {
         m_nview = GetComponent<ZNetView>();
-        m_nview.Register<string>("RPC_AddOre", RPC_AddOre);
+        m_nview.Register<string, bool>("RPC_AddOre", RPC_AddOre);
         m_nview.Register("RPC_AddFuel", RPC_AddFuel);
         m_nview.Register("RPC_EmptyProcessed", RPC_EmptyProcessed);
         InvokeRepeating("UpdateSmelter", 1f, 1f);
@@ -125,7 +125,7 @@ public partial class Smelter : MonoBehaviour
         }
         user.Message(MessageHud.MessageType.Center, "$msg_added " + item.m_shared.m_name);
         user.GetInventory().RemoveItem(item, 1);
-        m_nview.InvokeRPC("RPC_AddOre", item.m_dropPrefab.name);
+        m_nview.InvokeRPC("RPC_AddOre", item.m_dropPrefab.name, item.m_cheated);
         return true;
     }
 
@@ -154,7 +154,7 @@ public partial class Smelter : MonoBehaviour
         return true;
     }
 
-    private void RPC_AddOre(long sender, string name)
+    private void RPC_AddOre(long sender, string name, bool cheated)
     {
         if (!m_nview.IsOwner() || !IsItemAllowed(name)) return;
         Zdo.Set("item" + GetQueueSize(), name);
