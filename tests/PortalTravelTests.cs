@@ -131,8 +131,11 @@ public class PortalTravelTests
     private static TeleportWorld Labelled(string tag)
     {
         Host.StartGame();
-        // A third-person camera behind the player, who stands between it and the portal.
+        // A third-person camera behind the player, whose carried item (a solid collider) is in the line of sight.
         Camera.main.transform.position = new Vector3(0f, 2f, -4f);
+        var carried = new GameObject("carried");
+        carried.transform.SetParent(Me.transform, false);
+        carried.AddComponent<Collider>().size = new Vector3(1f, 4f, 1f);
         TeleportWorld portal = Portal(HD, Near, tag);
         EngineLoop.Run(0.6f);
         return portal;
