@@ -51,6 +51,7 @@ public class PortalTravelTests
     /// <summary>Times are in whole frames; float clocks may put a step one frame either way.</summary>
     private static void About(float expected, float actual) => Assert.InRange(actual, expected - 0.06f, expected + 0.06f);
 
+    /// <summary>The plug-in looks for the other plug-in once, as plug-ins load once per process; this starts a new look-up.</summary>
     private static void ResetPluginLookup() =>
         typeof(PortalQuickTeleport).GetField("_quickTeleportInstalled", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
 
@@ -71,7 +72,8 @@ public class PortalTravelTests
         Assert.Empty(EngineLoop.Exceptions);
     }
 
-    // Each new object restarts the safety delay; objects that keep appearing are cut off at the game's 8 s.
+    // An object appears every 0.3 s near the exit; each restarts the 0.5 s safety delay (the last of 2 s at
+    // 1.8 s gives 2.35 s), and objects that keep appearing are cut off at the game's 8 s.
     [Theory]
     [InlineData(2f, 2.35f)]
     [InlineData(20f, 8f)]
