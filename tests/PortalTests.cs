@@ -138,17 +138,19 @@ public class PortalTests
     public void MapPinsFollowTheTagsOfHdPortalsLoadedOrNot()
     {
         Host.StartGame();
-        TeleportWorld a = Portal(HD, Near, "<color=red>Home</color>"), b = Portal(HD, Far, null);
+        TeleportWorld a = Portal(HD, Far, "<color=red>Home</color>"), b = Portal(HD, Near, null);
         Portal("portal_wood", new Vector3(50f, 0f, 50f), "game");
         EngineLoop.Run(3.5f);
         Assert.Equal(new[] { "Home", "Portal" }, PinNames);
 
         a.SetText("Away");
-        ZNetScene.instance.UnloadArea(Near, 1f);
+        ZDOID renamed = Zdo(a).m_uid;
+        ZNetScene.instance.UnloadArea(Far, 1f);
         ZNetScene.instance.Destroy(b.gameObject);
         EngineLoop.Run(3.5f);
+        Assert.Null(ZNetScene.instance.FindInstance(renamed));
         Assert.Equal(new[] { "Away" }, PinNames);
-        Assert.True(Minimap.instance.m_pins[0].m_pos == Near);
+        Assert.True(Minimap.instance.m_pins[0].m_pos == Far);
 
         using (Host.Set(MainConfig.portalShowPins, false))
         {
