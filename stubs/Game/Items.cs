@@ -29,7 +29,6 @@ public partial class ItemDrop : MonoBehaviour
             public int m_maxStackSize = 1;
             public int m_maxQuality = 1;
             public bool m_teleportable = true;
-            public float m_weight = 1f;
             public PieceTable m_buildPieces;
         }
 
@@ -246,7 +245,6 @@ public class Fish : MonoBehaviour
     public class BaitSetting
     {
         public ItemDrop m_bait;
-        public float m_chance;
     }
 
     public List<BaitSetting> m_baits = new();

@@ -28,7 +28,6 @@ public partial class ZNet : MonoBehaviour
     private void Update() => m_netTime += Time.deltaTime;
 
     public long GetUID() => m_uid;
-    public bool IsServer() => true;
     public DateTime GetTime() => new DateTime(2000, 1, 1).AddSeconds(m_netTime);
     public double GetTimeSeconds() => m_netTime;
     public void SetNetTime(double time) => m_netTime = time;
@@ -89,9 +88,7 @@ public class ZDO
     public float GetFloat(int hash, float defaultValue = 0f) => Get(hash, defaultValue);
     public int GetInt(int hash, int defaultValue = 0) => Get(hash, defaultValue);
     public long GetLong(int hash, long defaultValue = 0L) => Get(hash, defaultValue);
-    public bool GetBool(int hash, bool defaultValue = false) => Get(hash, defaultValue);
     public string GetString(int hash, string defaultValue = "") => Get(hash, defaultValue);
-    public Vector3 GetVec3(int hash, Vector3 defaultValue) => Get(hash, defaultValue);
     public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
     public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
@@ -99,9 +96,7 @@ public class ZDO
     public void Set(int hash, float value) => m_values[hash] = value;
     public void Set(int hash, int value) => m_values[hash] = value;
     public void Set(int hash, long value) => m_values[hash] = value;
-    public void Set(int hash, bool value) => m_values[hash] = value;
     public void Set(int hash, string value) => m_values[hash] = value;
-    public void Set(int hash, Vector3 value) => m_values[hash] = value;
     public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
@@ -173,7 +168,6 @@ public class ZDOMan
 public partial class ZNetView : MonoBehaviour
 {
     public const long Everybody = 0L;
-    public bool m_persistent = true;
     internal static ZDO s_initZDO;
     /// <summary>While set, new views make no ZDO (a placement ghost).</summary>
     public static bool m_forceDisableInit;

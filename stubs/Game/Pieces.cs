@@ -68,7 +68,6 @@ public class TimedDestruction : MonoBehaviour
 
 public class Switch : MonoBehaviour
 {
-    public string m_hoverText = "";
 }
 
 public class SmokeSpawner : MonoBehaviour
@@ -94,8 +93,6 @@ public class ZSFX : MonoBehaviour
     private void OnDestroy() => AudioMan.instance?.m_loopingSfx.Remove(this);
 
     public void ConcurrencyEnable() => m_concurrencyEnabled = true;
-    public bool IsConcurrencyEnabled() => m_concurrencyEnabled;
-    public float GetVolumeModifier() => m_volumeModifier;
 
     public void SetVolumeModifier(float v)
     {

@@ -6,7 +6,6 @@ public partial class TeleportWorld : MonoBehaviour, TextReceiver
 {
     public EffectList m_connected = new();
     public bool m_allowAllItems;
-    public float m_activationRange = 5f;
     public float m_exitDistance = 1f;
     public ZNetView m_nview;
 

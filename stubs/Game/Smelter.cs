@@ -24,7 +24,6 @@ public partial class Smelter : MonoBehaviour
     public EffectList m_produceEffects = new();
     public Switch m_addOreSwitch;
     public Switch m_addWoodSwitch;
-    public Switch m_emptyOreSwitch;
     public Transform m_outputPoint;
     public SmokeSpawner m_smokeSpawner;
     public ZNetView m_nview;

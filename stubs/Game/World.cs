@@ -10,7 +10,6 @@ public partial class WearNTear : MonoBehaviour
     public EffectList m_destroyedEffect = new();
     public EffectList m_hitEffect = new();
     public bool m_noSupportWear = true;
-    public float m_health = 100f;
 
     /// <summary>A piece standing in water is wet.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -22,7 +21,6 @@ public enum LiquidType { Water, Tar, All = 10 }
 
 public class Floating : MonoBehaviour
 {
-    public float m_waterLevelOffset;
 
     /// <summary>The water level at a point, with the world's plain wave on it.</summary>
     public static float GetLiquidLevel(Vector3 p, float waveFactor = 1f, LiquidType type = LiquidType.All)

@@ -19,7 +19,6 @@ namespace Jotunn
         /// <summary>Every line logged in this process, oldest first. Lock it while reading from another thread.</summary>
         public static readonly List<string> Lines = new();
 
-        public static void LogDebug(object data) => Log(LogLevel.Debug, data);
         public static void LogInfo(object data) => Log(LogLevel.Info, data);
         public static void LogWarning(object data) => Log(LogLevel.Warning, data);
         public static void LogError(object data) => Log(LogLevel.Error, data);

@@ -22,7 +22,6 @@ namespace UnityEngine
 
     public class Rigidbody : Component
     {
-        public Vector3 velocity;
     }
 
     public class Renderer : Component
@@ -136,8 +135,6 @@ namespace UnityEngine
 
         public static int NameToLayer(string layerName) => string.IsNullOrEmpty(layerName) ? -1 : Array.IndexOf(Names, layerName);
 
-        public static string LayerToName(int layer) => layer >= 0 && layer < Names.Length ? Names[layer] : "";
-
         public static int GetMask(params string[] layerNames)
         {
             int mask = 0;
@@ -201,7 +198,6 @@ namespace UnityEngine.Audio
 {
     public class AudioMixerGroup : Object
     {
-        public AudioMixer audioMixer;
     }
 
     public class AudioMixer : Object

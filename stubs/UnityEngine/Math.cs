@@ -21,7 +21,6 @@ public struct Vector3
     public Vector3 normalized => magnitude > 1e-5f ? this / magnitude : zero;
 
     public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
-    public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
     public static Vector3 Cross(Vector3 a, Vector3 b) => new(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
     public static Vector3 Min(Vector3 a, Vector3 b) => new(MathF.Min(a.x, b.x), MathF.Min(a.y, b.y), MathF.Min(a.z, b.z));
     public static Vector3 Max(Vector3 a, Vector3 b) => new(MathF.Max(a.x, b.x), MathF.Max(a.y, b.y), MathF.Max(a.z, b.z));
@@ -179,17 +178,14 @@ public static class Mathf
     public static float Clamp01(float value) => Clamp(value, 0f, 1f);
     public static int FloorToInt(float f) => (int)MathF.Floor(f);
     public static int CeilToInt(float f) => (int)MathF.Ceiling(f);
-    public static int RoundToInt(float f) => (int)MathF.Round(f);
     public static float Abs(float f) => MathF.Abs(f);
     public static float Sin(float f) => MathF.Sin(f);
-    public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
 }
 
 public static class Random
 {
     private static System.Random s_random = new();
 
-    public static void InitState(int seed) => s_random = new System.Random(seed);
     public static int Range(int minInclusive, int maxExclusive) =>
         maxExclusive <= minInclusive ? minInclusive : s_random.Next(minInclusive, maxExclusive);
     public static float Range(float min, float max) => min + (float)s_random.NextDouble() * (max - min);

@@ -196,7 +196,6 @@ public class Behaviour : Component
 {
     internal bool m_enabled = true;
     public bool enabled { get => m_enabled; set => m_enabled = value; }
-    public bool isActiveAndEnabled => m_enabled && gameObject.activeInHierarchy;
 }
 
 public class MonoBehaviour : Behaviour
@@ -273,8 +272,6 @@ public class Transform : Component, IEnumerable
     public Transform Find(string n) => m_children.FirstOrDefault(c => c.name == n);
 
     public Vector3 InverseTransformPoint(Vector3 point) => Quaternion.Inverse(rotation) * (point - position);
-
-    public Vector3 TransformPoint(Vector3 point) => position + rotation * point;
 
     public bool IsChildOf(Transform other)
     {
