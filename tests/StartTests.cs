@@ -24,8 +24,21 @@ public class StartTests
         Assert.Contains("Enable Plugin = true", cfg);
         foreach (CompostBin.BaitDefinition bait in CompostBin.Baits)
             Assert.Contains(bait.ConfigLabel + " Consumable = " + bait.DefaultConsumable, cfg);
-        foreach (var entry in Host.Plugin.Config.Keys)
-            Assert.Contains(entry.Key + " = ", cfg);
+        // Every bound entry stands in its section, its value the default written above it.
+        var written = new System.Collections.Generic.Dictionary<string, (string value, string def)>();
+        string current = "", def = null;
+        foreach (string line in cfg.Split('\n'))
+        {
+            if (line.StartsWith("[")) current = line.Trim('[', ']');
+            else if (line.StartsWith("# Default value: ")) def = line.Substring(17);
+            else if (!line.StartsWith("#") && line.Contains(" = ")) written[current + "/" + line.Split(" = ")[0]] = (line.Split(" = ")[1], def);
+        }
+        foreach (var definition in Host.Plugin.Config.Keys)
+        {
+            Assert.True(written.TryGetValue(definition.Section + "/" + definition.Key, out var entry), definition.Key);
+            Assert.Equal(entry.def, entry.value);
+        }
+        Assert.Equal(Host.Plugin.Config.Keys.Count(), written.Count);
     }
 
     [Fact]
