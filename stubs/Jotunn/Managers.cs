@@ -83,7 +83,7 @@ public class PieceManager
         string name = customPiece?.PiecePrefab ? customPiece.PiecePrefab.name : null;
         if (name == null) { Logger.LogError("AddPiece: the custom piece has no prefab."); return false; }
         if (!customPiece.Piece) { Logger.LogError("AddPiece: " + name + " has no Piece component."); return false; }
-        if (GetCustomPrefab(name) || ItemManager.Instance.GetCustomPrefab(name))
+        if (IsCustomName(name))
         {
             Logger.LogWarning("AddPiece: a custom prefab named " + name + " was already added.");
             return false;
@@ -93,6 +93,9 @@ public class PieceManager
     }
 
     internal GameObject GetCustomPrefab(string name) => m_pieces.Find(p => p.PiecePrefab && p.PiecePrefab.name == name)?.PiecePrefab;
+
+    /// <summary>True when a custom piece or item already goes by this name.</summary>
+    internal static bool IsCustomName(string name) => Instance.GetCustomPrefab(name) || ItemManager.Instance.GetCustomPrefab(name);
 }
 
 /// <summary>Custom items and item conversions, registered on every ObjectDB.Awake.</summary>
@@ -112,7 +115,7 @@ public class ItemManager
         string name = customItem?.ItemPrefab ? customItem.ItemPrefab.name : null;
         if (name == null) { Logger.LogError("AddItem: the custom item has no prefab."); return false; }
         if (!customItem.ItemDrop) { Logger.LogError("AddItem: " + name + " has no ItemDrop component."); return false; }
-        if (GetCustomPrefab(name) || PieceManager.Instance.GetCustomPrefab(name))
+        if (PieceManager.IsCustomName(name))
         {
             Logger.LogWarning("AddItem: a custom prefab named " + name + " was already added.");
             return false;
