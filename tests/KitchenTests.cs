@@ -186,6 +186,12 @@ public class KitchenTests
         }
         Assert.Equal(25f, CookTime(station));
         Assert.Equal(25f, CookTime(prefab));
+
+        using (Host.Set(MainConfig.cookingStationCookTimeMultiplier, 1.5f))
+        {
+            Host.StartGame(); // a later world keeps the live cook time
+            Assert.Equal(37.5f, CookTime(Place<CookingStation>("mm_prirario_cookingstation", 3f)));
+        }
     }
 
     [Fact]

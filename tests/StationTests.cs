@@ -43,11 +43,15 @@ public class StationTests
         Smelter smelter = Place(HdSmelter, At);
         Smelter kiln = Place(HdKiln, new Vector3(0f, 0f, 100f));
         Smelter mill = Place(HdWindmill, new Vector3(-100f, 0f, 0f));
+        Smelter frost = Place(HdFrostKiln, new Vector3(0f, 0f, -100f));
         using var a = Host.Set(MainConfig.smelterSecPerProduct, 2.5f);
         using var b = Host.Set(MainConfig.smelterMaxOre, 4);
         using var c = Host.Set(MainConfig.kilnSecPerProduct, 2.5f);
         using var d = Host.Set(MainConfig.windmillSecPerProduct, 2.5f);
         using var e = Host.Set(MainConfig.smelterSmokeEnabled, false);
+        using var f = Host.Set(MainConfig.frostKilnFuelPerProduct, 2);
+        using var g = Host.Set(MainConfig.frostKilnSecPerProduct, 5f);
+        using var h = Host.Set(MainConfig.frostKilnMaxFuel, 5);
 
         Assert.Equal(4, Prefab(HdSmelter).m_maxOre);
         Assert.Equal(4, smelter.m_maxOre);
@@ -56,12 +60,14 @@ public class StationTests
         Assert.False(Prefab(HdSmelter).m_smokeSpawner.gameObject.activeSelf);
         Assert.True(kiln.m_smokeSpawner.gameObject.activeSelf);
 
-        Give("CopperOre", 5); Give("Coal", 10); Give("Wood", 3); Give("Barley", 3);
+        Give("CopperOre", 5); Give("Coal", 10); Give("Wood", 3); Give("Barley", 3); Give("Ice", 6);
         Fill(smelter, 5, 10);
         Fill(kiln, 3, 0);
         Fill(mill, 3, 0);
+        Fill(frost, 0, 6);
         Assert.Contains("It's full", MessageHud.instance.m_shownMessages);
         Assert.Equal(1, Carried("$item_copperore"));
+        Assert.Equal(1, Carried("$item_ice"));
         EngineLoop.Run(8.5f); // seven seconds of work: two products of 2.5 s each
 
         Assert.Equal(2, smelter.GetProcessedQueueSize());
@@ -75,6 +81,15 @@ public class StationTests
         Assert.Equal(2, OnGround("Copper"));
         Assert.Equal(2, OnGround("Coal"));
         Assert.Equal(2, OnGround("BarleyFlour"));
+
+        // The frost kiln makes FrostCore from Ice alone: one each 5 s for 2 Ice, dropped at its output.
+        Assert.Equal(1, OnGround("FrostCore"));
+        Assert.True(frost.IsActive());
+        EngineLoop.Run(13f);
+        Assert.Equal((2, 1f), (OnGround("FrostCore"), frost.GetFuel()));
+        Assert.False(frost.IsActive());
+        Assert.All(Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Where(i => i.name.StartsWith("FrostCore")),
+            i => Assert.True(Vector3.Distance(i.transform.position, frost.m_outputPoint.position) < 0.5f));
     }
 
     [Fact]

@@ -52,7 +52,11 @@ public partial class Smelter : MonoBehaviour
         return Math.Max(0.0, new TimeSpan(now - last).TotalSeconds);
     }
 
-    /// <summary>Works for the time passed: one product each m_secPerProduct while ore and fuel last.</summary>
+    /// <summary>
+    /// Works for the time passed: one product each m_secPerProduct while ore and fuel last. A station
+    /// whose recipe has no input item (the frost kiln) makes that recipe's product from fuel alone
+    /// and drops it at its output.
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateSmelter()
     {
@@ -63,6 +67,14 @@ public partial class Smelter : MonoBehaviour
         while (CanProduce() && acc >= m_secPerProduct)
         {
             acc -= m_secPerProduct;
+            if (GetQueueSize() == 0)
+            {
+                Zdo.Set(s_fuel, GetFuel() - m_fuelPerProduct);
+                QueueProcessed(FuelOnlyConversion().m_to.name);
+                SpawnProcessed();
+                m_produceEffects.Create(transform.position, transform.rotation);
+                continue;
+            }
             string ore = Zdo.GetString("item0");
             for (int i = 1; i < GetQueueSize(); i++) Zdo.Set("item" + (i - 1), Zdo.GetString("item" + i));
             Zdo.Set(s_queued, GetQueueSize() - 1);
@@ -74,7 +86,11 @@ public partial class Smelter : MonoBehaviour
         Zdo.Set(s_accTime, CanProduce() ? acc : 0f);
     }
 
-    private bool CanProduce() => GetQueueSize() > 0 && (m_fuelItem == null || GetFuel() >= m_fuelPerProduct);
+    private bool CanProduce() => GetQueueSize() > 0 && (m_fuelItem == null || GetFuel() >= m_fuelPerProduct) || MakesFromFuel();
+
+    private ItemConversion FuelOnlyConversion() => m_conversion.Find(c => c != null && c.m_from == null && c.m_to != null);
+
+    private bool MakesFromFuel() => m_fuelItem != null && GetFuel() >= m_fuelPerProduct && FuelOnlyConversion() != null;
 
     private void QueueProcessed(string item)
     {
@@ -98,7 +114,7 @@ public partial class Smelter : MonoBehaviour
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool IsActive() => (m_fuelItem == null || GetFuel() > 0f) && GetQueueSize() > 0;
+    public bool IsActive() => (m_fuelItem == null || GetFuel() > 0f) && GetQueueSize() > 0 || MakesFromFuel();
 
     /// <summary>The smoke rises while the station works.</summary>
     public void UpdateState()

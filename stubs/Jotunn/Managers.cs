@@ -271,21 +271,21 @@ internal static class Registrar
             {
                 case SmelterConversionConfig:
                     Smelter smelter = Need(station.GetComponent<Smelter>(), station, "Smelter");
-                    Put(ref smelter.m_conversion, new Smelter.ItemConversion { m_from = from, m_to = to }, c => c.m_from, c => c.m_to);
+                    Put(ref smelter.m_conversion, new Smelter.ItemConversion { m_from = from, m_to = to }, c => c.m_from);
                     break;
                 case FermenterConversionConfig fermenterConfig:
                     Fermenter fermenter = Need(station.GetComponent<Fermenter>(), station, "Fermenter");
                     Put(ref fermenter.m_conversion, new Fermenter.ItemConversion
                     {
                         m_from = from, m_to = to, m_producedItems = fermenterConfig.ProducedItems
-                    }, c => c.m_from, c => c.m_to);
+                    }, c => c.m_from);
                     break;
                 case CookingConversionConfig cookingConfig:
                     CookingStation cooking = Need(station.GetComponent<CookingStation>(), station, "CookingStation");
                     Put(ref cooking.m_conversion, new CookingStation.ItemConversion
                     {
                         m_from = from, m_to = to, m_cookTime = cookingConfig.CookTime
-                    }, c => c.m_from, c => c.m_to);
+                    }, c => c.m_from);
                     break;
                 default:
                     throw new InvalidOperationException("unknown conversion type " + config.GetType().Name);
@@ -302,13 +302,14 @@ internal static class Registrar
     private static T Need<T>(T component, GameObject station, string typeName) where T : Component =>
         component ? component : throw new InvalidOperationException(station.name + " has no " + typeName);
 
-    /// <summary>Adds the conversion, replacing one with the same from and to items (a re-registration).</summary>
-    private static void Put<TConversion>(ref List<TConversion> list, TConversion conversion,
-        Func<TConversion, ItemDrop> from, Func<TConversion, ItemDrop> to)
+    /// <summary>
+    /// Adds the conversion unless the station already has one for the same input item (a later
+    /// world's registration), which stays in place with the values it has now.
+    /// </summary>
+    private static void Put<TConversion>(ref List<TConversion> list, TConversion conversion, Func<TConversion, ItemDrop> from)
     {
         list ??= new List<TConversion>();
-        list.RemoveAll(c => c != null && SameItem(from(c), from(conversion)) && SameItem(to(c), to(conversion)));
-        list.Add(conversion);
+        if (!list.Exists(c => c != null && SameItem(from(c), from(conversion)))) list.Add(conversion);
     }
 
     private static bool SameItem(ItemDrop a, ItemDrop b) => a && b && a.name == b.name;
