@@ -1,5 +1,6 @@
 // The host's part, and nothing more: loads Jotunn and the plug-in as the mod loader does, starts the
-// stand-in game's world, runs a few seconds of frames and prints the log and what was registered.
+// stand-in game's world, runs a few seconds of frames and prints what was registered. The log is
+// written to the console by Jotunn's logger as it goes.
 using System;
 using Out = System.Console;
 using System.IO;
@@ -14,8 +15,6 @@ Chainloader.Load(root, typeof(Jotunn.Main), typeof(FenneFenMod));
 GameWorld.Start();
 EngineLoop.Run(5f);
 
-Out.WriteLine("== Log");
-foreach (string line in Jotunn.Logger.Lines) Out.WriteLine(line);
 Out.WriteLine("== Start");
 string cfg = Path.Combine(BepInEx.Paths.ConfigPath, FenneFenMod.PluginGUID + ".cfg");
 Out.WriteLine($"Settings file: {cfg} ({(File.Exists(cfg) ? "written" : "missing")})");

@@ -44,8 +44,7 @@ public class WispTests
         GameObject fountain = PlaceFountain();
         WispSpawner spawner = fountain.GetComponent<WispSpawner>();
         Chest(fountain).AddItem("Wisp", 3, 1);
-        // The piece's own name comes from the translation files the player installs.
-        string name = Localization.instance.Localize("$piece_mm_prirario_wisplure");
+        const string name = "Wisp fountain"; // the game's own word for $piece_wisplure
         Assert.Equal(name + "\n( Wisp 0/3 )\nWisp: 3\n[<color=yellow><b>E</b></color>] Open", spawner.GetHoverText());
 
         GameObject gameLure = Host.Place("piece_wisplure", new Vector3(50f, 40f, 0f));
