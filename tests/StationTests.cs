@@ -21,8 +21,10 @@ public class StationTests
     private static ItemDrop Drop(string item, int stack, Vector3 position) =>
         ItemDrop.DropItem(ObjectDB.instance.GetItemPrefab(item).GetComponent<ItemDrop>().m_itemData, stack, position, Quaternion.identity);
 
-    private static int OnGround(string item) => Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None)
-        .Where(d => Utils.GetPrefabName(d.gameObject) == item).Sum(d => d.m_itemData.m_stack);
+    private static ItemDrop[] Dropped(string item) => Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None)
+        .Where(d => Utils.GetPrefabName(d.gameObject) == item).ToArray();
+
+    private static int OnGround(string item) => Dropped(item).Sum(d => d.m_itemData.m_stack);
 
     private static void Give(string item, int amount) => Me.GetInventory().AddItem(item, amount, 1);
 
@@ -88,8 +90,7 @@ public class StationTests
         EngineLoop.Run(13f);
         Assert.Equal((2, 1f), (OnGround("FrostCore"), frost.GetFuel()));
         Assert.False(frost.IsActive());
-        Assert.All(Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Where(i => i.name.StartsWith("FrostCore")),
-            i => Assert.True(Vector3.Distance(i.transform.position, frost.m_outputPoint.position) < 0.5f));
+        Assert.All(Dropped("FrostCore"), i => Assert.True(Vector3.Distance(i.transform.position, frost.m_outputPoint.position) < 0.5f));
     }
 
     [Fact]

@@ -67,20 +67,18 @@ public partial class Smelter : MonoBehaviour
         while (CanProduce() && acc >= m_secPerProduct)
         {
             acc -= m_secPerProduct;
-            if (GetQueueSize() == 0)
+            bool fromOre = GetQueueSize() > 0;
+            ItemConversion conversion = FuelOnlyConversion();
+            if (fromOre)
             {
-                Zdo.Set(s_fuel, GetFuel() - m_fuelPerProduct);
-                QueueProcessed(FuelOnlyConversion().m_to.name);
-                SpawnProcessed();
-                m_produceEffects.Create(transform.position, transform.rotation);
-                continue;
+                string ore = Zdo.GetString("item0");
+                for (int i = 1; i < GetQueueSize(); i++) Zdo.Set("item" + (i - 1), Zdo.GetString("item" + i));
+                Zdo.Set(s_queued, GetQueueSize() - 1);
+                conversion = m_conversion.Find(c => c.m_from != null && c.m_from.name == ore);
             }
-            string ore = Zdo.GetString("item0");
-            for (int i = 1; i < GetQueueSize(); i++) Zdo.Set("item" + (i - 1), Zdo.GetString("item" + i));
-            Zdo.Set(s_queued, GetQueueSize() - 1);
             if (m_fuelItem != null) Zdo.Set(s_fuel, GetFuel() - m_fuelPerProduct);
-            ItemConversion conversion = m_conversion.Find(c => c.m_from != null && c.m_from.name == ore);
             if (conversion?.m_to != null) QueueProcessed(conversion.m_to.name);
+            if (!fromOre) SpawnProcessed();
             m_produceEffects.Create(transform.position, transform.rotation);
         }
         Zdo.Set(s_accTime, CanProduce() ? acc : 0f);
