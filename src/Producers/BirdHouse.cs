@@ -514,7 +514,7 @@ namespace FenneFen.Producers
 
             // Show the container prompt to players with access,
             // and pure info plus a no-access note to everyone else.
-            if (!PrivateArea.CheckAccess(transform.position))
+            if (!PrivateArea.CheckAccess(transform.position, 0f, false, false))
                 return Localization.instance.Localize(title + "\n" + accepted + "\n$piece_noaccess");
             string openPrompt = Localization.instance.Localize("[<color=yellow><b>$KEY_Use</b></color>] $piece_container_open");
 
