@@ -61,7 +61,7 @@ namespace FenneFen
         /// </summary>
         internal static void OnSlowUpdatePostfix(Fermenter fermenter, bool ranVanilla)
         {
-            if (ranVanilla && IsPrirarioFermenter(fermenter))
+            if (ranVanilla && IsPrirarioFermenter(fermenter) && fermenter.m_nview != null && fermenter.m_nview.IsValid())
             {
                 UpdateItemCrafted(fermenter);
             }

@@ -78,6 +78,15 @@ public class KitchenTests
     }
 
     [Fact]
+    public void FermenterGhostRunsWithoutErrors()
+    {
+        Host.StartGame();
+        Me.SetSelectedPiece(ZNetScene.instance.GetPrefab("mm_prirario_fermenter").GetComponent<Piece>());
+        EngineLoop.Run(2f);
+        Assert.Empty(EngineLoop.Exceptions);
+    }
+
+    [Fact]
     public void FermenterOffRefusesAndPausesTheBrewUntilTurnedBackOn()
     {
         Host.StartGame();
