@@ -157,7 +157,7 @@ internal static class PortalQuickTeleport
         result = session.Elapsed >= VanillaWindow || session.Elapsed - session.StableSince >= SafetyDelay;
     }
 
-    // Postfix on Player.GetFadeDuration: uses the configured fade time during a session and
+    // Postfix on Hud.GetFadeDuration: uses the configured fade time during a session and
     // while the loading screen is still fading out afterwards.
     internal static void OnGetFadeDuration(Player player, ref float result)
     {

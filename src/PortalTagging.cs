@@ -63,7 +63,7 @@ internal static class PortalTagging
         return false;
     }
 
-    // Prefix on TeleportWorld.SetText: if this portal owns the pending text request, re-tag the
+    // Postfix on TeleportWorld.SetText: if this portal owns the pending text request, re-tag the
     // partner as well. Keyed on the portal instance, so text meant for other receivers is never
     // diverted.
     internal static void OnSetText(TeleportWorld portal, string text)

@@ -11,7 +11,7 @@ namespace FenneFen
     ///
     /// While a station's toggle is off:
     /// <c>Smelter.UpdateSmelter</c> returns early instead of progressing, <c>Smelter.IsActive</c> reports
-    /// the station as inactive, and <c>Smelter.AllowAdding</c> refuses new items.
+    /// the station as inactive, and <c>Smelter.OnAddOre</c> and <c>Smelter.OnAddFuel</c> refuse new items.
     /// </summary>
     internal static class StationSettings
     {
@@ -130,10 +130,10 @@ namespace FenneFen
             }
         }
 
-        /// <summary>Prefix for <c>Smelter.AllowAdding</c>. Refuses new items while a station is disabled.</summary>
+        /// <summary>Prefix for <c>Smelter.OnAddOre</c> and <c>Smelter.OnAddFuel</c>. Refuses new items while a station is disabled.</summary>
         internal static bool AllowAdding(Smelter smelter, Humanoid user, ref bool result)
         {
-            // Returning false below skips vanilla AllowAdding. The ref result then becomes the
+            // Returning false below skips vanilla OnAddOre or OnAddFuel. The ref result then becomes the
             // answer the game receives.
             if (!IsDisabledStation(smelter))
             {
