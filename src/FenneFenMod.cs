@@ -60,7 +60,14 @@ namespace FenneFen
                 LocalisedText.AddLocalisations();
                 // GetFileSystemEntries throws if the folder is missing, so CheckForFolders has to
                 // run before this.
-                LoadLocalisationData(TranslationFilePath);
+                try
+                {
+                    LoadLocalisationData(TranslationFilePath);
+                }
+                catch (Exception e)
+                {
+                    Jotunn.Logger.LogWarning("[FenneFen] Could not load the translation files: " + e.Message);
+                }
                 FileWatcher.WatchTranslationChanges(TranslationFilePath, () => { translationsChanged = true; });
                 LoadAssetBundles();
                 // LoadFenneFen unsubscribes itself, so the pieces are added only once.

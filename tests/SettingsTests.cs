@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.CompilerServices;
+using System.Runtime.Loader;
 using System.Threading;
 using Jotunn.Managers;
 using UnityEngine;
@@ -212,5 +214,28 @@ public class SettingsTests
             FramesUntil(() => Word("$text_compostbin_working") == "Köder wird hergestellt");
             Localization.instance.SetupLanguage("English");
         }
+    }
+
+    /// <summary>A second copy of the plug-in and its host, with statics of its own, for a start in a folder of its own.</summary>
+    private sealed class FreshHost : AssemblyLoadContext
+    {
+        protected override Assembly Load(AssemblyName name) => name.Name is "FenneFen" or "UnityEngine" or "Game" or "BepInEx" or "Jotunn"
+            ? LoadFromAssemblyPath(Path.Combine(AppContext.BaseDirectory, name.Name + ".dll")) : null;
+    }
+
+    [Fact]
+    public void MalformedTranslationFileAtStartDoesNotStopTheStart()
+    {
+        string root = Path.Combine(Host.Root, "fresh-start");
+        string folder = Path.Combine(root, "BepInEx", "config", "FenneFen", "Translations", "German");
+        Directory.CreateDirectory(folder);
+        File.WriteAllText(Path.Combine(folder, "broken.json"), "{ \"text_compostbin_working\": ");
+        var host = new FreshHost();
+        Type Of(string assembly, string type) => host.LoadFromAssemblyName(new AssemblyName(assembly)).GetType(type);
+        Type mod = Of("FenneFen", "FenneFen.FenneFenMod");
+        Of("BepInEx", "BepInEx.Bootstrap.Chainloader").GetMethod("Load").Invoke(null, new object[] { root, new[] { Of("Jotunn", "Jotunn.Main"), mod } });
+
+        // Its last step ran (the bundle's types are found in the first copy, so the bundle is not checked).
+        Assert.True((bool)Of("Game", "Game").GetField("isModded").GetValue(null));
     }
 }
