@@ -53,7 +53,8 @@ namespace FenneFen
             CyvaNix.ModSettings.ModSettings.Init(this);
             UpdatePlugin();
             // While the mod is disabled, no folders, translations, assets, pieces or Harmony
-            // patches are loaded, and no reload handlers are hooked up.
+            // patches are loaded, no reload handlers are hooked up, and Update does not run.
+            enabled = MainConfig.modEnabled.Value;
             if (MainConfig.modEnabled.Value)
             {
                 CheckForFolders();

@@ -238,4 +238,34 @@ public class SettingsTests
         // Its last step ran (the bundle's types are found in the first copy, so the bundle is not checked).
         Assert.True((bool)Of("Game", "Game").GetField("isModded").GetValue(null));
     }
+
+    [Fact]
+    public void PluginStartedDisabledDoesNotAnswerThePortalNamesKey()
+    {
+        Host.StartGame();
+        FenneFenMod plugin = Host.Plugin;
+        string original = File.ReadAllText(Host.ConfigPath);
+        File.WriteAllText(Host.ConfigPath, original.Replace("Enable Plugin = true", "Enable Plugin = false"));
+        var loader = new GameObject("loader");
+        try
+        {
+            // A second start of the plug-in that reads the file turning it off, beside the running one.
+            loader.AddComponent<FenneFenMod>();
+            Input.SetKey(KeyCode.PageUp, true);
+            EngineLoop.Frame();
+            Input.SetKey(KeyCode.PageUp, false);
+
+            Assert.Equal(new[] { "Portal names hidden" }, MessageHud.instance.m_shownMessages);
+        }
+        finally
+        {
+            UnityEngine.Object.Destroy(loader);
+            PortalNameLabel.HotkeyVisible = true;
+            File.WriteAllText(Host.ConfigPath, original);
+            plugin.Config.Reload();
+            MainConfig.InitConfigs(plugin.Config);
+            FenneFenMod.ConfigFile = plugin.Config;
+            FenneFenMod.plugininstance = plugin;
+        }
+    }
 }
