@@ -42,12 +42,11 @@ internal class FileWatcher
     }
 
     /// <summary>
-    /// Checks the configured translation path, not the path argument, before watching "*.*" under
-    /// path. A failure is only logged.
+    /// Checks that path exists before watching "*.*" under it. A failure is only logged.
     /// </summary>
     public static void WatchTranslationChanges(string path, Action onChanged)
     {
-        if (Directory.Exists(FenneFenMod.TranslationFilePath))
+        if (Directory.Exists(path))
         {
             try
             {
