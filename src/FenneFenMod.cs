@@ -53,14 +53,22 @@ namespace FenneFen
             CyvaNix.ModSettings.ModSettings.Init(this);
             UpdatePlugin();
             // While the mod is disabled, no folders, translations, assets, pieces or Harmony
-            // patches are loaded, and no reload handlers are hooked up.
+            // patches are loaded, no reload handlers are hooked up, and Update does not run.
+            enabled = MainConfig.modEnabled.Value;
             if (MainConfig.modEnabled.Value)
             {
                 CheckForFolders();
                 LocalisedText.AddLocalisations();
                 // GetFileSystemEntries throws if the folder is missing, so CheckForFolders has to
                 // run before this.
-                LoadLocalisationData(TranslationFilePath);
+                try
+                {
+                    LoadLocalisationData(TranslationFilePath);
+                }
+                catch (Exception e)
+                {
+                    Jotunn.Logger.LogWarning("[FenneFen] Could not load the translation files: " + e.Message);
+                }
                 FileWatcher.WatchTranslationChanges(TranslationFilePath, () => { translationsChanged = true; });
                 LoadAssetBundles();
                 // LoadFenneFen unsubscribes itself, so the pieces are added only once.
