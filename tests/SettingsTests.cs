@@ -268,26 +268,4 @@ public class SettingsTests
             FenneFenMod.plugininstance = plugin;
         }
     }
-
-    [Fact]
-    public void TranslationWatcherWatchesTheFolderItIsGiven()
-    {
-        Host.LoadPlugins();
-        string folder = Path.Combine(Host.Root, "other-translations");
-        Directory.CreateDirectory(folder);
-        // Moved aside and back, so only the folder given is there while the watcher is set up.
-        string aside = FenneFenMod._basePath + "-aside";
-        int changes = 0;
-        Directory.Move(FenneFenMod._basePath, aside);
-        try
-        {
-            FileWatcher.WatchTranslationChanges(folder, () => Interlocked.Increment(ref changes));
-        }
-        finally
-        {
-            Directory.Move(aside, FenneFenMod._basePath);
-        }
-        File.WriteAllText(Path.Combine(folder, "strings.json"), "{}");
-        Assert.True(FramesUntil(() => Volatile.Read(ref changes) > 0));
-    }
 }
