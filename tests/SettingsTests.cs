@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Runtime.CompilerServices;
-using System.Runtime.Loader;
 using System.Threading;
 using Jotunn.Managers;
 using UnityEngine;
@@ -216,56 +214,4 @@ public class SettingsTests
         }
     }
 
-    /// <summary>A second copy of the plug-in and its host, with statics of its own, for a start in a folder of its own.</summary>
-    private sealed class FreshHost : AssemblyLoadContext
-    {
-        protected override Assembly Load(AssemblyName name) => name.Name is "FenneFen" or "UnityEngine" or "Game" or "BepInEx" or "Jotunn"
-            ? LoadFromAssemblyPath(Path.Combine(AppContext.BaseDirectory, name.Name + ".dll")) : null;
-    }
-
-    [Fact]
-    public void MalformedTranslationFileAtStartDoesNotStopTheStart()
-    {
-        string root = Path.Combine(Host.Root, "fresh-start");
-        string folder = Path.Combine(root, "BepInEx", "config", "FenneFen", "Translations", "German");
-        Directory.CreateDirectory(folder);
-        File.WriteAllText(Path.Combine(folder, "broken.json"), "{ \"text_compostbin_working\": ");
-        var host = new FreshHost();
-        Type Of(string assembly, string type) => host.LoadFromAssemblyName(new AssemblyName(assembly)).GetType(type);
-        Type mod = Of("FenneFen", "FenneFen.FenneFenMod");
-        Of("BepInEx", "BepInEx.Bootstrap.Chainloader").GetMethod("Load").Invoke(null, new object[] { root, new[] { Of("Jotunn", "Jotunn.Main"), mod } });
-
-        // Its last step ran (the bundle's types are found in the first copy, so the bundle is not checked).
-        Assert.True((bool)Of("Game", "Game").GetField("isModded").GetValue(null));
-    }
-
-    [Fact]
-    public void PluginStartedDisabledDoesNotAnswerThePortalNamesKey()
-    {
-        Host.StartGame();
-        FenneFenMod plugin = Host.Plugin;
-        string original = File.ReadAllText(Host.ConfigPath);
-        File.WriteAllText(Host.ConfigPath, original.Replace("Enable Plugin = true", "Enable Plugin = false"));
-        var loader = new GameObject("loader");
-        try
-        {
-            // A second start of the plug-in that reads the file turning it off, beside the running one.
-            loader.AddComponent<FenneFenMod>();
-            Input.SetKey(KeyCode.PageUp, true);
-            EngineLoop.Frame();
-            Input.SetKey(KeyCode.PageUp, false);
-
-            Assert.Equal(new[] { "Portal names hidden" }, MessageHud.instance.m_shownMessages);
-        }
-        finally
-        {
-            UnityEngine.Object.Destroy(loader);
-            PortalNameLabel.HotkeyVisible = true;
-            File.WriteAllText(Host.ConfigPath, original);
-            plugin.Config.Reload();
-            MainConfig.InitConfigs(plugin.Config);
-            FenneFenMod.ConfigFile = plugin.Config;
-            FenneFenMod.plugininstance = plugin;
-        }
-    }
 }

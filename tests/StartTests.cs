@@ -1,6 +1,8 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.Loader;
 using System.Text;
 using FenneFen.Producers;
 using HarmonyLib;
@@ -42,9 +44,9 @@ public class StartTests
     }
 
     [Fact]
-    public void DisabledPluginCreatesNoFoldersAndNoPatches()
+    public void DisabledPluginCreatesNoFoldersNoPatchesAndAnswersNoKey()
     {
-        Host.LoadPlugins();
+        Host.StartGame();
         FenneFenMod plugin = Host.Plugin;
         string original = File.ReadAllText(Host.ConfigPath);
         int patched = Harmony.GetAllPatchedMethods().Count(m => Harmony.GetPatchInfo(m).Owners.Contains(FenneFenMod.PluginGUID));
@@ -57,13 +59,19 @@ public class StartTests
         {
             // A second start of the plug-in, as the loader adds it, reading the file that turns it off.
             new GameObject("loader").AddComponent<FenneFenMod>();
+            Input.SetKey(KeyCode.PageUp, true);
+            EngineLoop.Frame();
+            Input.SetKey(KeyCode.PageUp, false);
 
             Assert.False(MainConfig.modEnabled.Value);
             Assert.False(Directory.Exists(FenneFenMod.TranslationFilePath));
             Assert.Equal(patched, Harmony.GetAllPatchedMethods().Count(m => Harmony.GetPatchInfo(m).Owners.Contains(FenneFenMod.PluginGUID)));
+            // Only the running plug-in answers the portal names key.
+            Assert.Equal(new[] { "Portal names hidden" }, MessageHud.instance.m_shownMessages);
         }
         finally
         {
+            PortalNameLabel.HotkeyVisible = true;
             File.WriteAllText(Host.ConfigPath, original);
             plugin.Config.Reload();
             MainConfig.InitConfigs(plugin.Config);
@@ -71,6 +79,29 @@ public class StartTests
             FenneFenMod.plugininstance = plugin;
             if (existed) Directory.Move(aside, FenneFenMod._basePath);
         }
+    }
+
+    /// <summary>A second copy of the plug-in and its host, with statics of its own, for a start in a folder of its own.</summary>
+    private sealed class FreshHost : AssemblyLoadContext
+    {
+        protected override Assembly Load(AssemblyName name) => name.Name is "FenneFen" or "UnityEngine" or "Game" or "BepInEx" or "Jotunn"
+            ? LoadFromAssemblyPath(Path.Combine(AppContext.BaseDirectory, name.Name + ".dll")) : null;
+    }
+
+    [Fact]
+    public void MalformedTranslationFileAtStartDoesNotStopTheStart()
+    {
+        string root = Path.Combine(Host.Root, "fresh-start");
+        string folder = Path.Combine(root, "BepInEx", "config", "FenneFen", "Translations", "German");
+        Directory.CreateDirectory(folder);
+        File.WriteAllText(Path.Combine(folder, "broken.json"), "{ \"text_compostbin_working\": ");
+        var host = new FreshHost();
+        Type Of(string assembly, string type) => host.LoadFromAssemblyName(new AssemblyName(assembly)).GetType(type);
+        Type mod = Of("FenneFen", "FenneFen.FenneFenMod");
+        Of("BepInEx", "BepInEx.Bootstrap.Chainloader").GetMethod("Load").Invoke(null, new object[] { root, new[] { Of("Jotunn", "Jotunn.Main"), mod } });
+
+        // Its last step ran (the bundle's types are found in the first copy, so the bundle is not checked).
+        Assert.True((bool)Of("Game", "Game").GetField("isModded").GetValue(null));
     }
 
     [Fact]
