@@ -28,7 +28,7 @@ namespace FenneFen
 
         internal const string FermenterPrefabName = "mm_prirario_fermenter";
 
-        internal const string StationPrefabName = "mm_prirario_cookingstation";
+        internal const string CookingStationPrefabName = "mm_prirario_cookingstation";
 
         internal const string CauldronPrefabName = "mm_prirario_mead_cauldron";
 
@@ -52,7 +52,7 @@ namespace FenneFen
         private const string VanillaPortalPrefabName = "portal_wood";
 
         /// <summary>
-        /// Jotunn PieceAssets must be initialised first, because every Add method reads effects and
+        /// PieceAssets must be initialised first, because every Add method reads effects and
         /// fuel from it. Each piece goes through TryAddPiece, so the pieces are registered one by
         /// one.
         /// </summary>
@@ -499,7 +499,7 @@ namespace FenneFen
 
         public static void AddCookingStationNew()
         {
-            GameObject prefab = FenneFenMod.cwadditions.LoadAsset<GameObject>(StationPrefabName);
+            GameObject prefab = FenneFenMod.cwadditions.LoadAsset<GameObject>(CookingStationPrefabName);
             CustomPiece piece = new CustomPiece(prefab, true, new PieceConfig
             {
                 CraftingStation = "",
@@ -535,7 +535,7 @@ namespace FenneFen
             CookingStationSettings.ApplyEnabled(prefab);
 
             PieceManager.Instance.AddPiece(piece);
-            AddVanillaCookingConversions(StationPrefabName, CookingStations.CookingStation);
+            AddVanillaCookingConversions(CookingStationPrefabName, CookingStations.CookingStation);
         }
 
         public static void AddMeadCauldronNew()
@@ -561,8 +561,8 @@ namespace FenneFen
             wnt.m_hitEffect = PieceAssets.hitMetal;
 
             CraftingStation craftingStation = prefab.GetComponent<CraftingStation>();
-            craftingStation.m_craftItemEffects = PieceAssets.cauldrenCraftEffects;
-            craftingStation.m_craftItemDoneEffects = PieceAssets.cauldrenDoneEffects;
+            craftingStation.m_craftItemEffects = PieceAssets.cauldronCraftEffects;
+            craftingStation.m_craftItemDoneEffects = PieceAssets.cauldronDoneEffects;
 
             // The cauldron has no Smelter, so only the mixer group is taken from the stock
             // cauldron.

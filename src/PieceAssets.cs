@@ -29,7 +29,7 @@ namespace FenneFen
 
         // Cooking stations
         public static EffectList cookingEffects, cookingPickEffects;
-        public static EffectList cauldrenCraftEffects, cauldrenDoneEffects;
+        public static EffectList cauldronCraftEffects, cauldronDoneEffects;
 
         // Portals
         public static EffectList portalConnected;
@@ -90,8 +90,8 @@ namespace FenneFen
 
             cookingEffects = Effects("vfx_cooking_station_transform", "sfx_cooking_station_done");
             cookingPickEffects = Effects("vfx_cooking_station_transform", "sfx_cooking_station_take");
-            cauldrenCraftEffects = Effects("sfx_gui_craftitem_cauldron");
-            cauldrenDoneEffects = Effects("sfx_gui_craftitem_cauldron_end");
+            cauldronCraftEffects = Effects("sfx_gui_craftitem_cauldron");
+            cauldronDoneEffects = Effects("sfx_gui_craftitem_cauldron_end");
             portalConnected = Effects("fx_portal_connected");
 
             // GetComponent is called straight on the GetPrefab result with no check. Init
