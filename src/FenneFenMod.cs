@@ -37,9 +37,9 @@ namespace FenneFen
         private float translationReloadAt = -1f;
         private CustomLocalization Localization = LocalizationManager.Instance.GetLocalization();
         private readonly Harmony harmony = new Harmony(PluginGUID);
-        private static char pds = Path.DirectorySeparatorChar;
-        public static readonly string _basePath = BepInEx.Paths.ConfigPath + pds.ToString() + "FenneFen";
-        public static readonly string TranslationFilePath = _basePath + pds.ToString() + "Translations";
+        private static char directorySeparator = Path.DirectorySeparatorChar;
+        public static readonly string _basePath = BepInEx.Paths.ConfigPath + directorySeparator + "FenneFen";
+        public static readonly string TranslationFilePath = _basePath + directorySeparator + "Translations";
         public static string additionsBundle = "fennefen";
 
         public void Awake()

@@ -21,9 +21,9 @@ internal class FileWatcher
         FileSystemWatcher watcher = new FileSystemWatcher();
 
         string fileFilter = Path.GetFileName(path);
-        string directoryFilter = Path.GetDirectoryName(path);
+        string directory = Path.GetDirectoryName(path);
 
-        watcher.Path = directoryFilter;
+        watcher.Path = directory;
         watcher.Filter = fileFilter;
 
         watcher.IncludeSubdirectories = includeSubdirectories;
