@@ -49,7 +49,7 @@ namespace FenneFen.Producers
 		private const float MinWaterDepth = 0.5f;
 		private const float MaxWaterDepth = 1.5f;
 		private const float MinOceanDepth = 4f;
-		private const float OverlapTolerance = 0.1f;
+		private const float MinSecPerFish = 0.1f;
 		/// <summary>
 		/// This marker is written to the start-time key while the trap cannot produce. It is kept
 		/// apart from 0, which InitializePersistentTimer reads as "never stamped".
@@ -101,10 +101,10 @@ namespace FenneFen.Producers
 		private TrapKind _kind;
 
 		/// <summary>
-		/// The interval is clamped to at least OverlapTolerance (0.1 s), which keeps the division
+		/// The interval is clamped to at least MinSecPerFish (0.1 s), which keeps the division
 		/// in UpdateFishTrap from being zero or negative.
 		/// </summary>
-		private float SecPerFish => Mathf.Max(OverlapTolerance, (_kind switch {
+		private float SecPerFish => Mathf.Max(MinSecPerFish, (_kind switch {
 			TrapKind.Large => MainConfig.fishtrapLargeSecPerFish,
 			TrapKind.Ocean => MainConfig.fishtrapOceanSecPerFish,
 			_ => MainConfig.fishtrapSecPerFish,
@@ -371,10 +371,9 @@ namespace FenneFen.Producers
 
 		private static bool IsValidPlacement(string prefabName, Vector3 position) {
 			if (prefabName == OceanPrefabName) {
-				int posBiome = (int)Heightmap.FindBiome(position);
 				// Ocean traps also have to be in the Ocean biome. The other kinds can be placed in
 				// any biome with the right depth.
-				return posBiome == (int)Heightmap.Biome.Ocean && IsValidOceanPlacement(position);
+				return Heightmap.FindBiome(position) == Heightmap.Biome.Ocean && IsValidOceanPlacement(position);
 			}
 			return IsValidWaterPlacement(position);
 		}
@@ -678,13 +677,13 @@ namespace FenneFen.Producers
 			// Output is limited by elapsed intervals, by bait that works in the placed biome, and
 			// by free room under MaxFish. Example: 3 intervals, 5 bait and 2 free slots gives 2
 			// fish.
-			int produced = Mathf.Min(intervals, Mathf.Min(availableBait, capacity));
-			if (produced <= 0) return;
+			int toProduce = Mathf.Min(intervals, Mathf.Min(availableBait, capacity));
+			if (toProduce <= 0) return;
 
 			int made = 0;
 			// Conditions are checked again before each fish, because adding one can fill the last
 			// empty slot or use up the last bait before the count is reached.
-			for (int i = 0; i < produced && CanProduceOneFishNow(inventory); i++) {
+			for (int i = 0; i < toProduce && CanProduceOneFishNow(inventory); i++) {
 				if (!TryProduceOneFish(inventory)) break;
 				made++;
 			}

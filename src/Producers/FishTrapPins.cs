@@ -64,10 +64,10 @@ internal static class FishTrapPins
 
     private static float _nextScanTime;
     private static bool _scanning;
+    private static int _typeIndex;
     /// <summary>
     /// Resume position for the iterative prefab query; it is reset to 0 before each trap type.
     /// </summary>
-    private static int _typeIndex;
     private static int _sectorIndex;
 
     /// <summary>

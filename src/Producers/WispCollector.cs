@@ -17,7 +17,7 @@ internal sealed class WispCollector : MonoBehaviour
     /// Prefab name used to look up the fallback drop and the display name; it is not the localized
     /// item name.
     /// </summary>
-    private const string WispItemName = "Wisp";
+    private const string WispPrefabName = "Wisp";
 
     // Icon child, shown while the chest holds wisps.
     private const string ItemCraftedChildName = "item_crafted";
@@ -289,16 +289,16 @@ internal sealed class WispCollector : MonoBehaviour
             return;
         }
 
-        itemPrefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(WispItemName) : null;
+        itemPrefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(WispPrefabName) : null;
         amount = 1;
     }
 
     private static string GetWispItemName()
     {
-        string name = ObjectDB.instance?.GetItemPrefab(WispItemName)?.GetComponent<ItemDrop>()?.m_itemData?.m_shared?.m_name;
+        string name = ObjectDB.instance?.GetItemPrefab(WispPrefabName)?.GetComponent<ItemDrop>()?.m_itemData?.m_shared?.m_name;
         // Falls back to the raw prefab name when ObjectDB is not loaded, so counting still has a
         // name.
-        return string.IsNullOrEmpty(name) ? WispItemName : name;
+        return string.IsNullOrEmpty(name) ? WispPrefabName : name;
     }
 
     // Reused per-tick snapshot; see CollectWisps.
