@@ -188,9 +188,8 @@ namespace FenneFen
             for (int i = 0; i < station.m_conversion.Count; i++)
             {
                 var conversion = station.m_conversion[i];
-                float baseCookTime;
                 if (conversion != null && conversion.m_from != null
-                    && BaseCookTimes.TryGetValue(conversion.m_from.name, out baseCookTime))
+                    && BaseCookTimes.TryGetValue(conversion.m_from.name, out float baseCookTime))
                 {
                     // Keyed by the m_from object name, which must equal the fromItem name passed
                     // to GetCookTime for this to find a match.

@@ -315,7 +315,7 @@ namespace FenneFen.Producers
                 InitializePersistentTimer();
                 // Ownership can move between peers, so it is polled every second to start or stop
                 // the production loop.
-                InvokeRepeating("UpdateOwnershipTick", 1f, 1f);
+                InvokeRepeating(nameof(UpdateOwnershipTick), 1f, 1f);
             }
         }
 
@@ -428,14 +428,14 @@ namespace FenneFen.Producers
             {
                 // The production loop runs only while this peer owns the ZDO, so only one peer
                 // writes the timer at a time.
-                InvokeRepeating("UpdateBeeHive", 1f, 1f);
+                InvokeRepeating(nameof(UpdateBeeHive), 1f, 1f);
                 _productionTickRunning = true;
                 return;
             }
 
             if (!isOwner && _productionTickRunning)
             {
-                CancelInvoke("UpdateBeeHive");
+                CancelInvoke(nameof(UpdateBeeHive));
                 _productionTickRunning = false;
             }
         }

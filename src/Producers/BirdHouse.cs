@@ -203,19 +203,15 @@ namespace FenneFen.Producers
             int remaining = amountNeeded;
             // The loop walks a copy of the item list, so RemoveItem changing the inventory does
             // not alter the list being iterated.
-            using (System.Collections.Generic.List<ItemDrop.ItemData>.Enumerator e = new System.Collections.Generic.List<ItemDrop.ItemData>(inventory.GetAllItems()).GetEnumerator())
+            foreach (ItemDrop.ItemData item in new System.Collections.Generic.List<ItemDrop.ItemData>(inventory.GetAllItems()))
             {
-                while (e.MoveNext())
-                {
-                    ItemDrop.ItemData item = e.Current;
-                    if (!IsConsumable(item)) continue;
-                    int take = System.Math.Min(item.m_stack, remaining);
-                    if (take > 0 && inventory.RemoveItem(item, take))
-                        remaining -= take;
-                    // This returns false when the stacks run out before amountNeeded is reached.
-                    // Items already removed stay removed.
-                    if (remaining <= 0) return true;
-                }
+                if (!IsConsumable(item)) continue;
+                int take = System.Math.Min(item.m_stack, remaining);
+                if (take > 0 && inventory.RemoveItem(item, take))
+                    remaining -= take;
+                // This returns false when the stacks run out before amountNeeded is reached.
+                // Items already removed stay removed.
+                if (remaining <= 0) return true;
             }
             return false;
         }

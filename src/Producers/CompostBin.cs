@@ -660,10 +660,9 @@ internal sealed class CompostBin : MonoBehaviour
         int done = 0;
         for (int cycle = 0; cycle < cyclesToRun; cycle++)
         {
-            int bait;
             // The bait is chosen again on every cycle because each consume/add changes the counts
             // and room that the choice depends on.
-            if (!TryFindProducibleBait(inventory, true, out bait) || !TryConsumeFoodForBait(inventory, bait, ConsumablePerCycle))
+            if (!TryFindProducibleBait(inventory, true, out int bait) || !TryConsumeFoodForBait(inventory, bait, ConsumablePerCycle))
             {
                 break;
             }
@@ -702,8 +701,7 @@ internal sealed class CompostBin : MonoBehaviour
     // finish instantly the moment the bin had a free slot.
     private static bool CanProduceOneCycleNow(Inventory inventory)
     {
-        int unusedBait;
-        return TryFindProducibleBait(inventory, true, out unusedBait);
+        return TryFindProducibleBait(inventory, true, out _);
     }
 
     private static bool IsFullForProduction(Inventory inventory)
@@ -738,10 +736,9 @@ internal sealed class CompostBin : MonoBehaviour
         else if (IsFullForProduction(inventory)) status = TokenFull;
         else
         {
-            int producible;
             // Food present without any room reads as full. No qualifying food at all reads as no
             // consumable.
-            if (!TryFindProducibleBait(inventory, false, out producible)) status = TokenNoConsumable;
+            if (!TryFindProducibleBait(inventory, false, out _)) status = TokenNoConsumable;
             else if (!CanProduceOneCycleNow(inventory)) status = TokenFull;
             else
             {
