@@ -511,13 +511,13 @@ namespace FenneFen
             wisplureContainerColumns = config.BindConfigInOrder("Wisp Fountain", "Container Columns", 5,
                 "Width of the wisp fountain's storage. Empty it before lowering this, as items in removed columns can be lost.",
                 synced: true,
-                acceptableValues: new AcceptableValueRange<int>(1, 8));
+                acceptableValues: new AcceptableValueRange<int>(1, WispCollector.MaxColumns));
             wisplureContainerColumns.SettingChanged += (_, _) => { WispCollector.RefreshAllSizes(); };
             // Range 1 to 4. Default 5 by 2 gives ten slots.
             wisplureContainerRows = config.BindConfigInOrder("Wisp Fountain", "Container Rows", 2,
                 "Height of the wisp fountain's storage.",
                 synced: true,
-                acceptableValues: new AcceptableValueRange<int>(1, 4));
+                acceptableValues: new AcceptableValueRange<int>(1, WispCollector.MaxRows));
             wisplureContainerRows.SettingChanged += (_, _) => { WispCollector.RefreshAllSizes(); };
             // Icon, sound and volume all go through RefreshAllVisuals, so one change refreshes all
             // three on every fountain.

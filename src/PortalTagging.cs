@@ -31,7 +31,7 @@ internal static class PortalTagging
         if (key == KeyCode.None || !IsPrirarioPortal(portal) || !portal.HaveTarget()) { return; }
 
         result += Localization.instance.Localize(
-            $"\n[<color=yellow><b>{key} + $KEY_Use</b></color>] $msg_prirario_portal_tag_both");
+            $"\n[<color=yellow><b>{key} + $KEY_Use</b></color>] {TokenTagBoth}");
     }
 
     // Prefix on TeleportWorld.Interact: when the modifier is held on a linked portal, open the
